@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using GR;
 using SRPG;
-using BattleCore;
+using static SRPG.BattleCore;
 
 namespace SRPG
 {

@@ -1,0 +1,50 @@
+namespace SRPG
+{
+	/// <summary>A value per cell of a w x h map; cells outside it read as default and ignore writes.</summary>
+	public class GridMap<T>
+	{
+		public readonly int w;
+		public readonly int h;
+		private readonly T[] mData;
+
+		public GridMap(int w, int h)
+		{
+			this.w = w;
+			this.h = h;
+			mData = new T[w * h];
+		}
+
+		public bool isValid(int x, int y)
+		{
+			return 0 <= x && x < w && 0 <= y && y < h;
+		}
+
+		public T get(int x, int y)
+		{
+			return isValid(x, y) ? mData[x + y * w] : default(T);
+		}
+
+		public void set(int x, int y, T value)
+		{
+			if (isValid(x, y))
+			{
+				mData[x + y * w] = value;
+			}
+		}
+
+		public void fill(T value)
+		{
+			for (int i = 0; i < mData.Length; ++i)
+			{
+				mData[i] = value;
+			}
+		}
+
+		public GridMap<T> clone()
+		{
+			GridMap<T> copy = new GridMap<T>(w, h);
+			mData.CopyTo(copy.mData, 0);
+			return copy;
+		}
+	}
+}
