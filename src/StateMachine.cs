@@ -1,6 +1,9 @@
 /// <summary>One state of an owner's state machine; each call gets the owner as self.</summary>
 public abstract class State<T>
 {
+	/// <summary>The owner, set before Begin.</summary>
+	public T self;
+
 	public virtual void Begin(T self) { }
 	public virtual void Update(T self) { }
 	public virtual void End(T self) { }
@@ -31,6 +34,7 @@ public class StateMachine<T>
 			mState.End(mOwner);
 		}
 		mState = state;
+		mState.self = mOwner;
 		mState.Begin(mOwner);
 	}
 

@@ -5,13 +5,13 @@ namespace SRPG
 	{
 		public readonly int w;
 		public readonly int h;
-		private readonly T[] mData;
+		public readonly T[] data;
 
 		public GridMap(int w, int h)
 		{
 			this.w = w;
 			this.h = h;
-			mData = new T[w * h];
+			data = new T[w * h];
 		}
 
 		public bool isValid(int x, int y)
@@ -21,29 +21,29 @@ namespace SRPG
 
 		public T get(int x, int y)
 		{
-			return isValid(x, y) ? mData[x + y * w] : default(T);
+			return isValid(x, y) ? data[x + y * w] : default(T);
 		}
 
 		public void set(int x, int y, T value)
 		{
 			if (isValid(x, y))
 			{
-				mData[x + y * w] = value;
+				data[x + y * w] = value;
 			}
 		}
 
 		public void fill(T value)
 		{
-			for (int i = 0; i < mData.Length; ++i)
+			for (int i = 0; i < data.Length; ++i)
 			{
-				mData[i] = value;
+				data[i] = value;
 			}
 		}
 
 		public GridMap<T> clone()
 		{
 			GridMap<T> copy = new GridMap<T>(w, h);
-			mData.CopyTo(copy.mData, 0);
+			data.CopyTo(copy.data, 0);
 			return copy;
 		}
 	}

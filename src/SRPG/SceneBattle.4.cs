@@ -161,7 +161,7 @@ namespace SRPG
 		/// If there is no scene instance, the object is neither registered nor parented, so nothing
 		/// lays it out.
 		/// </summary>
-		public static void Popup2D(GameObject go, Vector3 position, int priority = 0, float yOffset = 0)
+		public void Popup2D(GameObject go, Vector3 position, int priority = 0, float yOffset = 0)
 		{
 			if (Instance != null)
 				Instance.InternalPopup2D(go, position, priority, yOffset);

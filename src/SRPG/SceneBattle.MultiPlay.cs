@@ -327,7 +327,7 @@ namespace SRPG
 		/// One command received from a remote player. Its fields come straight from the packet and
 		/// mean nothing until IsValid passes.
 		/// </summary>
-		class MultiPlayInput
+		partial class MultiPlayInput
 		{
 			/// <summary>
 			/// Compared with mUnitStartCountTotal when a unit begins, to discard inputs from

@@ -73,18 +73,12 @@ namespace SRPG
 			public bool AllowTargetChange;
 		}
 
+		/// <summary>A treasure a dead enemy leaves where it fell.</summary>
 		public class TreasureSpawnInfo
 		{
+			public Unit.UnitDrop Drop;
+			public Vector3 Position;
 		}
-
-		private class State_Start : State<SceneBattle> { }
-		private class State_QuestStartV2 : State<SceneBattle> { }
-		private class State_WaitForLog : State<SceneBattle> { }
-		private class State_MapCommandAI : State<SceneBattle> { }
-		private class State_MapCommandMultiPlay : State<SceneBattle> { }
-		private class State_MapEndV2 : State<SceneBattle> { }
-		private class State_PreQuestResult : State<SceneBattle> { }
-		private class State_ExitQuest : State<SceneBattle> { }
 
 		private TargetSelectorParam mTargetSelectorParam = new TargetSelectorParam();
 	}

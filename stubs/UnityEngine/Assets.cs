@@ -1,4 +1,4 @@
-// Stand-in for Unity's assets and I/O: Resources (reads a folder), TextAsset, Texture2D, WWW (real HTTP), JsonUtility.
+// Stand-in for Unity's assets and I/O: Resources (reads a folder; prefabs are blank placeholders), TextAsset, Texture2D, WWW (real HTTP), JsonUtility.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -49,8 +49,18 @@ namespace UnityEngine
 
 		public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
+		/// <summary>
+		/// A prefab (GameObject or component type) is a blank placeholder asset named after the path, holding
+		/// the component asked for; other assets are read from the folder.
+		/// </summary>
 		public static Object Load(string path, Type type)
 		{
+			if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+			{
+				GameObject go = new GameObject(Path.GetFileName(path)) { mAsset = true };
+				if (type == typeof(GameObject)) return go;
+				return go.GetComponent(type) ?? go.AddComponent(type);
+			}
 			string dir = Path.Combine(Folder, Path.GetDirectoryName(path) ?? "");
 			if (!Directory.Exists(dir)) return null;
 			string file = Directory.GetFiles(dir, Path.GetFileName(path) + ".*").OrderBy(f => f).FirstOrDefault();

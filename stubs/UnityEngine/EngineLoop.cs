@@ -78,7 +78,7 @@ namespace UnityEngine
 		private static readonly Dictionary<(Type, string), MethodInfo> sMethods = new Dictionary<(Type, string), MethodInfo>();
 
 		internal static void Register(GameObject go) { sObjects.Add(go); }
-		internal static IEnumerable<GameObject> AllObjects() { return sObjects.Where(g => !g.mDestroyed).ToArray(); }
+		internal static IEnumerable<GameObject> AllObjects() { return sObjects.Where(g => !g.mDestroyed && !g.transform.root.gameObject.mAsset).ToArray(); }
 
 		/// <summary>Destroys every object and resets time, as a fresh start of the engine.</summary>
 		public static void Reset()

@@ -43,6 +43,8 @@ namespace UnityEngine
 		public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original, null); }
 		public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
 		public static Object Instantiate(Object original) { return Instantiate(original, null); }
+		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
+		/// <summary>The copy has no parent unless one is given, as in the engine.</summary>
 		public static Object Instantiate(Object original, Transform parent)
 		{
 			GameObject src = original is Component c ? c.gameObject : original as GameObject;
@@ -51,12 +53,22 @@ namespace UnityEngine
 			if (original is GameObject) return copy;
 			return copy.GetComponent(original.GetType());
 		}
+		/// <summary>The copy is placed at the world position and rotation given.</summary>
+		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
+		{
+			Object o = Instantiate(original, null);
+			Transform t = o is GameObject g ? g.transform : (o as Component)?.transform;
+			if (t != null) { t.position = position; t.rotation = rotation; }
+			return o;
+		}
 	}
 
 	public class GameObject : Object
 	{
 		internal readonly List<Component> mComponents = new List<Component>();
 		private bool mActiveSelf = true;
+		/// <summary>A loaded asset (prefab): never awake, found or updated; its copies are.</summary>
+		internal bool mAsset;
 		public int layer;
 		public string tag = "Untagged";
 		public Transform transform { get; private set; }
@@ -73,27 +85,58 @@ namespace UnityEngine
 			foreach (Type t in components) AddComponent(t);
 		}
 
+		/// <summary>
+		/// Copies the hierarchy as the engine does: each component gets what the engine serializes (public and
+		/// [SerializeField] fields, lists and arrays copied, references into the hierarchy pointing at the copy);
+		/// other fields start as in a new component. Awake runs once the whole copy is built.
+		/// </summary>
 		internal GameObject Clone(Transform parent)
 		{
-			GameObject copy = new GameObject(name.EndsWith("(Clone)") ? name : name + "(Clone)");
-			copy.layer = layer; copy.tag = tag; copy.mActiveSelf = mActiveSelf;
-			copy.transform.CopyFrom(transform);
-			copy.transform.SetParent(parent ?? transform.parent, false);
-			foreach (Component c in mComponents)
+			Dictionary<Object, Object> map = new Dictionary<Object, Object>();
+			GameObject copy = CloneTree(parent, name.EndsWith("(Clone)") ? name : name + "(Clone)", map);
+			foreach (KeyValuePair<Object, Object> pair in map)
 			{
-				if (c is Transform) continue;
-				Component n = (Component)Activator.CreateInstance(c.GetType());
-				foreach (var f in c.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Where(f => f.DeclaringType != typeof(Object) && f.DeclaringType != typeof(Component)))
-					f.SetValue(n, f.GetValue(c));
-				copy.Attach(n, false);
+				if (!(pair.Key is Component src) || src is Transform) continue;
+				foreach (System.Reflection.FieldInfo f in JsonUtility.Fields(src.GetType())) f.SetValue(pair.Value, CopyValue(f.GetValue(src), map));
+				if (src is Behaviour b && !b.enabled) ((Behaviour)pair.Value).enabled = false;
 			}
-			foreach (Transform child in transform.mChildren.ToArray()) child.gameObject.Clone(copy.transform).name = child.gameObject.name;
-			foreach (Component c in copy.mComponents.ToArray()) EngineLoop.Awaken(c);
+			foreach (Component c in copy.GetComponentsInChildren<Component>(true)) EngineLoop.Awaken(c);
 			return copy;
+		}
+		private GameObject CloneTree(Transform parent, string copyName, Dictionary<Object, Object> map)
+		{
+			GameObject copy = new GameObject(copyName);
+			copy.layer = layer; copy.tag = tag; copy.mActiveSelf = mActiveSelf;
+			if (transform is RectTransform) copy.UseRectTransform();
+			copy.transform.CopyFrom(transform);
+			copy.transform.SetParent(parent, false);
+			map[this] = copy;
+			map[transform] = copy.transform;
+			foreach (Component c in mComponents)
+				if (!(c is Transform)) map[c] = copy.Attach((Component)Activator.CreateInstance(c.GetType()), false);
+			foreach (Transform child in transform.mChildren.ToArray()) child.gameObject.CloneTree(copy.transform, child.gameObject.name, map);
+			return copy;
+		}
+		private static object CopyValue(object v, Dictionary<Object, Object> map)
+		{
+			if (v is Object o) return o != null && map.TryGetValue(o, out Object m) ? m : v;
+			if (v is Array a && a.Rank == 1)
+			{
+				Array r = (Array)a.Clone();
+				for (int i = 0; i < r.Length; ++i) r.SetValue(CopyValue(a.GetValue(i), map), i);
+				return r;
+			}
+			if (v is IList l && v.GetType().IsGenericType)
+			{
+				IList r = (IList)Activator.CreateInstance(v.GetType());
+				foreach (object x in l) r.Add(CopyValue(x, map));
+				return r;
+			}
+			return v;
 		}
 
 		public bool activeSelf { get { return mActiveSelf; } }
-		public bool activeInHierarchy { get { return mActiveSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
+		public bool activeInHierarchy { get { return mActiveSelf && !mAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 		public void SetActive(bool value)
 		{
 			if (mActiveSelf == value) return;
@@ -103,10 +146,29 @@ namespace UnityEngine
 		}
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
+		/// <summary>A RectTransform replaces the Transform; Canvas and UI components bring one, as the engine does.</summary>
 		public Component AddComponent(Type type)
 		{
+			if (NeedsRect(type)) UseRectTransform();
+			if (typeof(Transform).IsAssignableFrom(type)) return transform;
 			Component c = (Component)Activator.CreateInstance(type);
 			return Attach(c, true);
+		}
+		private static bool NeedsRect(Type type)
+		{
+			if (type == typeof(RectTransform) || typeof(Canvas).IsAssignableFrom(type)) return true;
+			for (Type t = type; t != null; t = t.BaseType) if (t.Namespace == "UnityEngine.UI") return true;
+			return false;
+		}
+		internal void UseRectTransform()
+		{
+			if (transform is RectTransform) return;
+			RectTransform rt = new RectTransform();
+			rt.gameObject = this;
+			transform.HandOver(rt);
+			transform.mDestroyed = true;
+			mComponents[mComponents.IndexOf(transform)] = rt;
+			transform = rt;
 		}
 		internal Component Attach(Component c, bool awaken)
 		{

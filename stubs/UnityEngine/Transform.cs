@@ -12,7 +12,17 @@ namespace UnityEngine
 		public Quaternion localRotation = Quaternion.identity;
 		public Vector3 localScale = Vector3.one;
 
-		internal void CopyFrom(Transform t) { localPosition = t.localPosition; localRotation = t.localRotation; localScale = t.localScale; }
+		internal virtual void CopyFrom(Transform t) { localPosition = t.localPosition; localRotation = t.localRotation; localScale = t.localScale; }
+		/// <summary>Gives this transform's place in the hierarchy to t (a RectTransform replacing it).</summary>
+		internal void HandOver(Transform t)
+		{
+			t.CopyFrom(this);
+			t.mParent = mParent;
+			if (mParent != null) mParent.mChildren[mParent.mChildren.IndexOf(this)] = t;
+			foreach (Transform c in mChildren) { c.mParent = t; t.mChildren.Add(c); }
+			mChildren.Clear();
+			mParent = null;
+		}
 
 		public Transform parent { get { return mParent; } set { SetParent(value, true); } }
 		public Transform root { get { Transform t = this; while (t.mParent != null) t = t.mParent; return t; } }
