@@ -40,7 +40,10 @@ namespace SRPG
 			CloseAll();
 		}
 
-		private void CloseAll()
+		/// <summary>
+		/// Closes every window of the node.
+		/// </summary>
+		public void CloseAll()
 		{
 			StampWindow.gameObject.SetActive(false);
 			SelectRevive.SetActive(false);
