@@ -16,7 +16,7 @@ public static class Program
 	{
 		if (args.Length == 0)
 		{
-			Console.WriteLine("usage: Host gps|smartbeat|shoplist [options]  (see README)");
+			Console.WriteLine("usage: Host gps|smartbeat|shoplist|battle [options]  (see README)");
 			return 2;
 		}
 		Dictionary<string, string> opts = Options(args.Skip(1).ToArray());
@@ -25,6 +25,7 @@ public static class Program
 			case "gps": return GpsHost.Run(opts);
 			case "smartbeat": return SmartBeatHost.Run(opts);
 			case "shoplist": return ShopListHost.Run(opts);
+			case "battle": return BattleHost.Run(opts);
 		}
 		Console.WriteLine("unknown mode " + args[0]);
 		return 2;

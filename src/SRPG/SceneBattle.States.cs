@@ -54,8 +54,27 @@ namespace SRPG
 				}
 				if (self.mBattle.CurrentMap != null)
 				{
+					self.CreateUnitControllers();
 					self.GotoMapStart();
 				}
+			}
+		}
+
+		/// <summary>A view for every unit on the map; the map load places them.</summary>
+		private void CreateUnitControllers()
+		{
+			foreach (Unit unit in mBattle.AllUnits)
+			{
+				if (unit.IsDead || !unit.IsEntry)
+				{
+					continue;
+				}
+				TacticsUnitController controller = new GameObject(unit.UnitName, typeof(TacticsUnitController)).GetComponent<TacticsUnitController>();
+				controller.SetupUnit(unit);
+				controller.InitHPGauge(OverlayCanvas, GetGaugeTemplateFor(unit));
+				controller.ShowHPGauge(false);
+				mTacticsUnits.Add(controller);
+				mUnitsInBattle.Add(controller);
 			}
 		}
 

@@ -48,6 +48,7 @@ namespace UnityEngine
 		public static string Folder = "Resources";
 
 		public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
+		private static GameObject Blank(string name) { return new GameObject(name) { mAsset = true, mBlank = true }; }
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 		/// <summary>
 		/// A prefab (GameObject or component type) is a blank placeholder asset named after the path, holding
@@ -57,9 +58,20 @@ namespace UnityEngine
 		{
 			if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
 			{
-				GameObject go = new GameObject(Path.GetFileName(path)) { mAsset = true };
+				GameObject go = Blank(Path.GetFileName(path));
 				if (type == typeof(GameObject)) return go;
-				return go.GetComponent(type) ?? go.AddComponent(type);
+				Component asset = go.GetComponent(type);
+				// The asset's references to other art are blank placeholders too.
+				foreach (System.Reflection.FieldInfo f in type.GetFields())
+				{
+					bool art = f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType);
+					if (art && f.GetValue(asset) == null)
+					{
+						GameObject field = Blank(f.Name);
+						f.SetValue(asset, f.FieldType == typeof(GameObject) ? (object)field : field.GetComponent(f.FieldType));
+					}
+				}
+				return asset;
 			}
 			string dir = Path.Combine(Folder, Path.GetDirectoryName(path) ?? "");
 			if (!Directory.Exists(dir)) return null;

@@ -69,6 +69,8 @@ namespace UnityEngine
 		private bool mActiveSelf = true;
 		/// <summary>A loaded asset (prefab): never awake, found or updated; its copies are.</summary>
 		internal bool mAsset;
+		/// <summary>A blank placeholder for art (and its copies): it holds whatever component the code asks it for.</summary>
+		internal bool mBlank;
 		public int layer;
 		public string tag = "Untagged";
 		public Transform transform { get; private set; }
@@ -106,7 +108,7 @@ namespace UnityEngine
 		private GameObject CloneTree(Transform parent, string copyName, Dictionary<Object, Object> map)
 		{
 			GameObject copy = new GameObject(copyName);
-			copy.layer = layer; copy.tag = tag; copy.mActiveSelf = mActiveSelf;
+			copy.layer = layer; copy.tag = tag; copy.mActiveSelf = mActiveSelf; copy.mBlank = mBlank;
 			if (transform is RectTransform) copy.UseRectTransform();
 			copy.transform.CopyFrom(transform);
 			copy.transform.SetParent(parent, false);
@@ -178,8 +180,13 @@ namespace UnityEngine
 			return c;
 		}
 
-		public T GetComponent<T>() { return mComponents.OfType<T>().FirstOrDefault(); }
-		public Component GetComponent(Type type) { return mComponents.FirstOrDefault(type.IsInstanceOfType); }
+		public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
+		public Component GetComponent(Type type)
+		{
+			Component c = mComponents.FirstOrDefault(type.IsInstanceOfType);
+			bool blankAnswers = c == null && mBlank && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract;
+			return blankAnswers ? AddComponent(type) : c;
+		}
 		public T[] GetComponents<T>() { return mComponents.OfType<T>().ToArray(); }
 		public T GetComponentInChildren<T>(bool includeInactive = false) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false)

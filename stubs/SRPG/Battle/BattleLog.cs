@@ -12,6 +12,9 @@ namespace SRPG
 	{
 		private List<BattleLog> mLogs = new List<BattleLog>();
 
+		/// <summary>Called with each log the screen has played, as it is dropped.</summary>
+		public event System.Action<BattleLog> Played;
+
 		/// <summary>The oldest log; null when the queue is empty.</summary>
 		public BattleLog Peek { get { return mLogs.Count > 0 ? mLogs[0] : null; } }
 		public int Num { get { return mLogs.Count; } }
@@ -27,7 +30,12 @@ namespace SRPG
 		{
 			if (mLogs.Count > 0)
 			{
+				BattleLog log = mLogs[0];
 				mLogs.RemoveAt(0);
+				if (Played != null)
+				{
+					Played(log);
+				}
 			}
 		}
 
