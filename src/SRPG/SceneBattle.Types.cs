@@ -6,10 +6,11 @@ namespace SRPG
 {
 	public partial class SceneBattle
 	{
+		/// <summary>Slot 0 of the marker templates is the target marker.</summary>
 		public enum UnitMarkerTypes
 		{
-			Enemy,
 			Target,
+			Enemy,
 			MAX,
 		}
 

@@ -48,7 +48,7 @@ namespace UnityEngine
 		public static string Folder = "Resources";
 
 		public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
-		private static GameObject Blank(string name) { return new GameObject(name) { mAsset = true, mBlank = true }; }
+		private static GameObject Blank(string name) { GameObject go = new GameObject(name) { mAsset = true, mBlank = true }; go.UseRectTransform(); return go; }
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 		/// <summary>
 		/// A prefab (GameObject or component type) is a blank placeholder asset named after the path, holding

@@ -137,10 +137,18 @@ namespace SRPG
 			return map;
 		}
 
-		/// <summary>Whether skill used by self may affect target, by the skill's target kind.</summary>
+		/// <summary>Whether skill used by self may affect target, by the skill's target kind (a revive: a fallen ally whose grid is free).</summary>
 		public bool CheckSkillTarget(Unit self, Unit target, SkillData skill)
 		{
-			if (self == null || target == null || skill == null || target.IsDead || !target.IsEntry || target.IsSub || target.IsGimmick)
+			if (self == null || target == null || skill == null || !target.IsEntry || target.IsSub || target.IsGimmick)
+			{
+				return false;
+			}
+			if (skill.SkillParam.revive)
+			{
+				return target.IsDead && !IsFoe(self, target) && FindUnitAtGrid(mMap[target.x, target.y]) == null;
+			}
+			if (target.IsDead)
 			{
 				return false;
 			}
@@ -186,7 +194,8 @@ namespace SRPG
 
 		/// <summary>
 		/// What self using skill from (x, y) on grid (tx, ty) would do. Damage: user's atk + skill power - target's
-		/// def, at least 1; heal: the skill's power, up to the target's missing hp. Nothing misses.
+		/// def, at least 1, less what the target's shields hold, with the miss and critical chances; heal: the skill's
+		/// power, up to the target's missing hp.
 		/// </summary>
 		public CommandResult GetCommandResult(Unit self, int x, int y, int tx, int ty, SkillData skill)
 		{
@@ -209,7 +218,9 @@ namespace SRPG
 				UnitResult r = new UnitResult { unit = target };
 				if (param.IsDamagedSkill())
 				{
-					r.hp_damage = Math.Max(1, self.CurrentStatus.param.atk + param.effect_value - target.CurrentStatus.param.def);
+					r.hp_damage = target.AbsorbShield(BaseDamage(self, target, param), false);
+					r.avoid = target.UnitParam.avoid;
+					r.critical = self.UnitParam.cri;
 				}
 				else if (param.IsHealSkill())
 				{
@@ -220,16 +231,40 @@ namespace SRPG
 			return result;
 		}
 
+		private static int BaseDamage(Unit self, Unit target, SkillParam param)
+		{
+			return Math.Max(1, self.CurrentStatus.param.atk + param.effect_value - target.CurrentStatus.param.def);
+		}
+
+		/// <summary>Rolls a chance in percent on the battle's random.</summary>
+		private bool Roll(int percent)
+		{
+			return percent > 0 && mRand.Get() % 100 < percent;
+		}
+
+		/// <summary>The real hit of self on r's unit: it may miss, be critical (x1.5) or be guarded (halved); shields take it first.</summary>
+		private void RollHit(Unit self, UnitResult r, SkillParam param)
+		{
+			int damage = BaseDamage(self, r.unit, param);
+			r.is_avoid = Roll(r.avoid);
+			r.is_critical = !r.is_avoid && Roll(r.critical);
+			r.is_guard = !r.is_avoid && Roll(r.unit.UnitParam.guard);
+			damage = r.is_avoid ? 0 : r.is_critical ? damage * 3 / 2 : damage;
+			damage = r.is_guard ? Math.Max(1, damage / 2) : damage;
+			r.hp_damage = r.unit.AbsorbShield(damage, true);
+		}
+
 		public bool CheckGridEventTrigger(Unit unit, EEventTrigger trigger)
 		{
 			return unit != null && CheckGridEventTrigger(unit, mMap[unit.x, unit.y], trigger);
 		}
 
-		/// <summary>Whether a live gimmick on grid has a trigger of this kind left.</summary>
+		/// <summary>Whether a live gimmick on grid has a trigger of this kind left; a treasure opens for the player's units only.</summary>
 		public bool CheckGridEventTrigger(Unit unit, Grid grid, EEventTrigger trigger)
 		{
 			Unit gimmick = FindGimmickAtGrid(grid);
-			return unit != null && gimmick != null && gimmick.EventTrigger != null && gimmick.EventTrigger.Trigger == trigger && gimmick.EventTrigger.Count > 0;
+			UnitEventTrigger ev = gimmick != null ? gimmick.EventTrigger : null;
+			return unit != null && ev != null && ev.Trigger == trigger && ev.Count > 0 && (ev.EventType != EEventType.Treasure || unit.Side == EUnitSide.Player);
 		}
 
 		/// <summary>
@@ -256,14 +291,17 @@ namespace SRPG
 			return true;
 		}
 
-		/// <summary>Win when no enemy stands or the win action count is held out; lose when no player unit stands or the lose count runs out.</summary>
+		/// <summary>
+		/// Win when no enemy stands (or is still to enter) or the win action count is held out; lose when no player unit
+		/// stands or the lose count runs out.
+		/// </summary>
 		public QuestResult GetQuestResult()
 		{
 			bool player = false;
 			bool enemy = false;
 			foreach (Unit unit in mUnits)
 			{
-				if (!unit.IsDead && unit.IsEntry && !unit.IsGimmick)
+				if (!unit.IsDead && (unit.IsEntry || unit.EntryTurn > 0) && !unit.IsGimmick)
 				{
 					player |= unit.Side == EUnitSide.Player;
 					enemy |= unit.Side == EUnitSide.Enemy;
@@ -343,8 +381,9 @@ namespace SRPG
 		}
 
 		/// <summary>
-		/// The AI's whole command for the current unit: attack a foe in range (the weakest), else move to the free
-		/// grid closest to the nearest foe and attack from there; then end the turn facing its target.
+		/// The AI's whole command for the current unit: act from where it stands if it has something worth doing
+		/// (ActAI), else move (to a gimmick, or as close to the nearest foe as its farthest-reaching attack needs), set
+		/// off the grid's event and act from there; then end the turn facing its target.
 		/// </summary>
 		public void CommandAI()
 		{
@@ -353,32 +392,59 @@ namespace SRPG
 			{
 				return;
 			}
-			SkillData skill = unit.GetAttackSkill();
-			if (!AttackAI(unit, skill) && unit.IsEnableMoveCondition(false))
+			if (!ActAI(unit) && unit.IsEnableMoveCondition(false))
 			{
-				Grid goal = FindApproachGrid(unit, skill);
+				SkillData reach = unit.GetAttackSkill();
+				foreach (SkillData skill in SkillsAI(unit))
+				{
+					reach = skill.IsDamagedSkill() && skill.SkillParam.range_max > reach.SkillParam.range_max ? skill : reach;
+				}
+				Grid goal = FindApproachGrid(unit, reach);
 				if (goal != null && (goal.x != unit.x || goal.y != unit.y))
 				{
 					Move(unit, goal, unit.Direction, true, true);
 				}
-				AttackAI(unit, skill);
+				ExecuteEventTriggerOnGrid(unit, EEventTrigger.ExecuteOnGrid);
+				ActAI(unit);
 			}
 			Unit target = unit.Target != null && !unit.Target.IsDead ? unit.Target : NearestFoe(unit, unit.x, unit.y);
 			CommandWait(target != null ? UnitDirectionFromVector(unit, target.x - unit.x, target.y - unit.y) : unit.Direction);
 		}
 
-		private bool AttackAI(Unit unit, SkillData skill)
+		/// <summary>
+		/// Uses, from unit's grid, the skill (or, for the player's units, the item) and target that score best
+		/// (ScoreAI); false when none scores.
+		/// </summary>
+		private bool ActAI(Unit unit)
 		{
-			if (mEnded || !unit.IsEnableAttackCondition(false))
+			if (mEnded || !unit.IsEnableActionCondition())
 			{
 				return false;
 			}
+			List<SkillData> skills = SkillsAI(unit);
+			List<ItemData> items = CheckDisableItems(unit) ? new List<ItemData>() : GameManager.Instance.Player.Items;
+			SkillData bestSkill = null;
+			ItemData bestItem = null;
 			Unit best = null;
-			foreach (Unit target in CreateAttackTargetsAI(unit, skill, true))
+			int bestScore = 0;
+			for (int i = 0; i < skills.Count + items.Count; i++)
 			{
-				if (best == null || target.CurrentStatus.param.hp < best.CurrentStatus.param.hp)
+				ItemData item = i < skills.Count ? null : items[i - skills.Count];
+				SkillData skill = item != null ? item.Skill : skills[i];
+				if (skill == null || (item != null && item.Num <= 0))
 				{
-					best = target;
+					continue;
+				}
+				foreach (Unit target in CreateAttackTargetsAI(unit, skill, true))
+				{
+					int score = ScoreAI(unit, target, skill) - (item != null ? 1 : 0);
+					if (score > bestScore)
+					{
+						bestSkill = skill;
+						bestItem = item;
+						best = target;
+						bestScore = score;
+					}
 				}
 			}
 			if (best == null)
@@ -386,7 +452,47 @@ namespace SRPG
 				return false;
 			}
 			unit.Target = best;
-			return UseSkill(unit, best.x, best.y, skill, false);
+			return bestItem != null ? UseItem(unit, best.x, best.y, bestItem) : UseSkill(unit, best.x, best.y, bestSkill, false);
+		}
+
+		/// <summary>The normal attack, then the skills of unit's abilities when it can use them.</summary>
+		private static List<SkillData> SkillsAI(Unit unit)
+		{
+			List<SkillData> skills = new List<SkillData> { unit.GetAttackSkill() };
+			for (int i = 0; unit.IsEnableSkillCondition(true) && i < unit.BattleAbilitys.Count; i++)
+			{
+				skills.AddRange(unit.BattleAbilitys[i].Skills);
+			}
+			return skills;
+		}
+
+		/// <summary>
+		/// How much the AI wants to use skill on target: a revive most, then a heal of an ally below half hp, then a
+		/// shield for the unshielded ally a foe can reach soonest, then the hit that deals the most (a kill first, shields count as hit); 0: not at all.
+		/// </summary>
+		private int ScoreAI(Unit unit, Unit target, SkillData skill)
+		{
+			SkillParam param = skill.SkillParam;
+			if (param.revive)
+			{
+				return 300;
+			}
+			if (param.IsHealSkill())
+			{
+				return target.CurrentStatus.param.hp * 2 < target.MaximumStatus.param.hp ? 200 : 0;
+			}
+			if (param.shield_value > 0)
+			{
+				Unit foe = NearestFoe(target, target.x, target.y);
+				int d = foe != null ? Distance(target.x, target.y, foe.x, foe.y) : int.MaxValue;
+				return target.Shields.Count == 0 && d <= foe.CurrentStatus.param.mov + 1 ? 100 - d : 0;
+			}
+			if (!param.IsDamagedSkill())
+			{
+				return 0;
+			}
+			UnitResult r = GetCommandResult(unit, unit.x, unit.y, target.x, target.y, skill).targets.Find(t => t.unit == target);
+			return r == null ? 0 : 50 + r.hp_damage + (r.hp_damage >= target.CurrentStatus.param.hp ? 100 : 0);
 		}
 
 		private Unit NearestFoe(Unit unit, int x, int y)
@@ -402,7 +508,10 @@ namespace SRPG
 			return nearest;
 		}
 
-		/// <summary>The reachable free grid from which a foe is in skill's range, else the one closest to the nearest foe.</summary>
+		/// <summary>
+		/// A reachable gimmick it can set off first; else the reachable free grid from which a foe is in
+		/// skill's range, else the one closest to the nearest foe.
+		/// </summary>
 		private Grid FindApproachGrid(Unit unit, SkillData skill)
 		{
 			GridMap<int> moves = CreateMoveMap(unit, 0);
@@ -423,6 +532,10 @@ namespace SRPG
 					}
 					int d = Distance(gx, gy, foe.x, foe.y);
 					int score = d >= skill.SkillParam.range_min && d <= skill.SkillParam.range_max ? moves.get(gx, gy) - 1000 : d * 100 + moves.get(gx, gy);
+					if (CheckGridEventTrigger(unit, mMap[gx, gy], EEventTrigger.Stand) || CheckGridEventTrigger(unit, mMap[gx, gy], EEventTrigger.ExecuteOnGrid))
+					{
+						score = moves.get(gx, gy) - 2000;
+					}
 					if (score < bestScore)
 					{
 						best = mMap[gx, gy];

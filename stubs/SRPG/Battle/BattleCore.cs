@@ -40,6 +40,7 @@ namespace SRPG
 		private RandXorshift mRand = new RandXorshift();
 		private RandXorshift mRandDamage = new RandXorshift();
 		private int mActionCount;
+		private int mRound;
 		private bool mEnded;
 		private string mArenaQuestID;
 		private Json_Battle mArenaJson;
@@ -122,7 +123,15 @@ namespace SRPG
 			}
 			foreach (QuestEnemyParam enemy in map.enemies ?? new QuestEnemyParam[0])
 			{
-				AddUnit(new Unit(enemy, EUnitSide.Enemy, EUnitType.Unit, enemy.x, enemy.y, (EUnitDirection)enemy.dir), 0);
+				Unit unit = new Unit(enemy, enemy.side, enemy.type, enemy.x, enemy.y, (EUnitDirection)enemy.dir);
+				unit.EntryTurn = enemy.entryTurn;
+				unit.IsEntry = enemy.entryTurn <= 1;
+				unit.Drop = enemy.drop != null && enemy.drop.IsEnableDrop() ? enemy.drop : null;
+				if (enemy.trigger != EEventTrigger.None)
+				{
+					unit.EventTrigger = new UnitEventTrigger { Trigger = enemy.trigger, EventType = enemy.eventType, Count = enemy.triggerCount };
+				}
+				AddUnit(unit, 0);
 			}
 			List<string> ids = new List<string>();
 			foreach (Unit unit in mAllUnits)
@@ -188,6 +197,7 @@ namespace SRPG
 		{
 			mLogs.Clear();
 			mActionCount = 0;
+			mRound = 1;
 			mEnded = false;
 			mCurrentUnit = null;
 			IsMapCommand = false;
@@ -225,6 +235,7 @@ namespace SRPG
 			unit.startY = unit.y;
 			unit.startDir = unit.Direction;
 			unit.MoveTurn++;
+			unit.UpdateShieldTurn();
 			IsMapCommand = true;
 			if (unit.CastSkill != null)
 			{
@@ -290,7 +301,10 @@ namespace SRPG
 			return mEnded;
 		}
 
-		/// <summary>Revives the units asked for, then queues the turn of the next unit after the current one.</summary>
+		/// <summary>
+		/// Revives the units asked for, then queues the turn of the next unit after the current one. Past the last
+		/// unit a new round starts: the units due on it enter the map first.
+		/// </summary>
 		private void QueueNextUnit()
 		{
 			foreach (Unit unit in mUnits)
@@ -301,15 +315,12 @@ namespace SRPG
 					mLogs.Add(new LogRevive { self = unit });
 				}
 			}
-			int start = mCurrentUnit != null ? mUnits.IndexOf(mCurrentUnit) + 1 : 0;
-			mNextUnit = null;
-			for (int i = 0; i < mUnits.Count && mNextUnit == null; i++)
+			mNextUnit = FindTurnUnit(mCurrentUnit != null ? mUnits.IndexOf(mCurrentUnit) + 1 : 0);
+			if (mNextUnit == null)
 			{
-				Unit unit = mUnits[(start + i) % mUnits.Count];
-				if (unit.IsControl && unit.IsEntry && !unit.IsSub)
-				{
-					mNextUnit = unit;
-				}
+				mRound++;
+				EnterUnits();
+				mNextUnit = FindTurnUnit(0);
 			}
 			if (mNextUnit != null)
 			{
@@ -319,6 +330,46 @@ namespace SRPG
 			{
 				mEnded = true;
 				mLogs.Add(new LogMapEnd { result = QuestResult.Draw });
+			}
+		}
+
+		private Unit FindTurnUnit(int start)
+		{
+			for (int i = start; i < mUnits.Count; i++)
+			{
+				if (mUnits[i].IsControl && mUnits[i].IsEntry && !mUnits[i].IsSub)
+				{
+					return mUnits[i];
+				}
+			}
+			return null;
+		}
+
+		/// <summary>Units due on this round enter at their grid, or the free grid nearest to it.</summary>
+		private void EnterUnits()
+		{
+			foreach (Unit unit in mUnits)
+			{
+				if (unit.IsEntry || unit.IsDead || unit.EntryTurn > mRound)
+				{
+					continue;
+				}
+				Grid best = null;
+				for (int i = 0; i < mMap.Width * mMap.Height; i++)
+				{
+					Grid g = mMap[i % mMap.Width, i / mMap.Width];
+					if (FindUnitAtGrid(g) == null && FindGimmickAtGrid(g) == null && (best == null || Distance(unit.x, unit.y, g.x, g.y) < Distance(unit.x, unit.y, best.x, best.y)))
+					{
+						best = g;
+					}
+				}
+				if (best != null)
+				{
+					unit.x = best.x;
+					unit.y = best.y;
+					unit.IsEntry = true;
+					mLogs.Add(new LogUnitEntry { self = unit });
+				}
 			}
 		}
 
@@ -388,16 +439,35 @@ namespace SRPG
 			return true;
 		}
 
-		/// <summary>Applies skill on grid (x, y) as GetCommandResult previews it, and logs it and the deaths it causes.</summary>
+		/// <summary>
+		/// Applies skill on grid (x, y) as GetCommandResult previews it, each hit rolled for real (RollHit), and logs
+		/// it and the deaths and revivals it causes.
+		/// </summary>
 		private void ExecuteSkill(Unit unit, int x, int y, SkillData skill)
 		{
 			CommandResult result = GetCommandResult(unit, unit.x, unit.y, x, y, skill);
+			SkillParam param = skill.SkillParam;
 			LogSkill log = new LogSkill { self = unit, skill = skill, pos = new IntVector2(x, y), targets = result.targets };
 			mLogs.Add(log);
 			foreach (UnitResult target in result.targets)
 			{
+				if (param.IsDamagedSkill())
+				{
+					RollHit(unit, target, param);
+				}
 				target.hp_damage = target.unit.Damage(target.hp_damage);
-				target.hp_heal = target.unit.Heal(target.hp_heal);
+				if (param.revive)
+				{
+					target.unit.Revive(target.hp_heal);
+				}
+				else
+				{
+					target.hp_heal = target.unit.Heal(target.hp_heal);
+				}
+				if (param.shield_value > 0)
+				{
+					target.unit.AddShield(skill, param.shield_value, param.shield_turn);
+				}
 				if (target.unit != unit)
 				{
 					unit.Target = target.unit;
@@ -408,6 +478,10 @@ namespace SRPG
 				if (target.unit.IsDead && target.hp_damage > 0)
 				{
 					mLogs.Add(new LogDead { self = target.unit, type = DeadTypes.Damage });
+				}
+				else if (param.revive)
+				{
+					mLogs.Add(new LogRevive { self = target.unit });
 				}
 			}
 			CheckMapEnd();

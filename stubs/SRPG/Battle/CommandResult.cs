@@ -21,7 +21,10 @@ namespace SRPG
 
 	public partial class BattleCore
 	{
-		/// <summary>What an action does to one unit. avoid: miss chance in percent; critical: extra damage.</summary>
+		/// <summary>
+		/// What an action does to one unit. avoid, critical: the target's miss and the user's critical chances in percent;
+		/// is_avoid, is_critical, is_guard: what the use rolled (a miss does no damage, a critical x1.5, a guard halves).
+		/// </summary>
 		public class UnitResult
 		{
 			public Unit unit;
@@ -31,6 +34,9 @@ namespace SRPG
 			public int mp_damage;
 			public int critical;
 			public int avoid;
+			public bool is_avoid;
+			public bool is_critical;
+			public bool is_guard;
 		}
 	}
 }

@@ -28,6 +28,11 @@ namespace SRPG
 		public int cast_time;
 		public ECastTypes cast_type;
 		public string defend_effect;
+		/// <summary>A heal that works on fallen allies only, bringing them back with effect_value hp (0: all).</summary>
+		public bool revive;
+		/// <summary>A shield of this much hp, for shield_turn of the target's turns, put on each target.</summary>
+		public int shield_value;
+		public int shield_turn;
 
 		public bool IsAreaSkill()
 		{

@@ -12,6 +12,7 @@ namespace SRPG
 		/// <summary>Counts cast skills over the whole battle; each new cast takes the next index.</summary>
 		public static int UNIT_CAST_INDEX;
 
+		[Serializable]
 		public class UnitDrop
 		{
 			public int gold;
@@ -24,6 +25,7 @@ namespace SRPG
 			}
 		}
 
+		[Serializable]
 		public class DropItem
 		{
 			public ItemParam param;
@@ -115,6 +117,8 @@ namespace SRPG
 		public List<BuffAttachment> BuffAttachments { get; } = new List<BuffAttachment>();
 		public List<CondAttachment> CondAttachments { get; } = new List<CondAttachment>();
 		public bool ReqRevive { get; set; }
+		/// <summary>The round it enters the map on (0 or 1: from the start).</summary>
+		public int EntryTurn { get; set; }
 
 		// Cast skill: fired at the caster's next turn start, at the locked unit or the target grid.
 		public SkillData CastSkill { get; set; }
@@ -244,8 +248,47 @@ namespace SRPG
 				mDead = true;
 				DeathCount++;
 				CastSkill = null;
+				Shields.Clear();
 			}
 			return taken;
+		}
+
+		/// <summary>The damage left once the shields took what they hold, oldest first; apply: they lose it.</summary>
+		public int AbsorbShield(int damage, bool apply)
+		{
+			foreach (UnitShield shield in Shields)
+			{
+				int taken = Math.Min(shield.hp, damage);
+				damage -= taken;
+				if (apply)
+				{
+					shield.hp -= taken;
+				}
+			}
+			return damage;
+		}
+
+		/// <summary>Puts skill's shield on the unit, or renews the one it already put there.</summary>
+		public void AddShield(SkillData skill, int hp, int turn)
+		{
+			UnitShield shield = Shields.Find(s => s.skill.SkillParam == skill.SkillParam);
+			if (shield == null)
+			{
+				shield = new UnitShield { skill = skill };
+				Shields.Add(shield);
+			}
+			shield.hp = shield.hpMax = hp;
+			shield.turn = shield.turnMax = turn;
+		}
+
+		/// <summary>At the unit's turn start its shields count a turn down; spent and broken ones go.</summary>
+		public void UpdateShieldTurn()
+		{
+			foreach (UnitShield shield in Shields)
+			{
+				shield.turn--;
+			}
+			Shields.RemoveAll(s => s.turn <= 0 || s.hp <= 0);
 		}
 
 		/// <summary>Gives hp up to the maximum. Returns the hp given.</summary>
@@ -260,11 +303,12 @@ namespace SRPG
 			return given;
 		}
 
-		public void Revive()
+		/// <summary>Back on its feet with hp (0 or less: all its hp).</summary>
+		public void Revive(int hp = 0)
 		{
 			mDead = false;
 			ReqRevive = false;
-			CurrentStatus.param.hp = MaximumStatus.param.hp;
+			CurrentStatus.param.hp = hp > 0 ? Math.Min(hp, MaximumStatus.param.hp) : MaximumStatus.param.hp;
 		}
 
 		public bool CheckItemDrop()

@@ -66,12 +66,22 @@ namespace SRPG
 		public int dir;
 	}
 
-	/// <summary>An enemy unit of a quest, with the cell and facing it starts at.</summary>
+	/// <summary>An enemy unit or a gimmick of a quest, with the cell and facing it starts (or enters) at.</summary>
 	[Serializable]
 	public class QuestEnemyParam : UnitData
 	{
 		public int x;
 		public int y;
 		public int dir;
+		public EUnitSide side = EUnitSide.Enemy;
+		public EUnitType type;
+		/// <summary>The round it enters the map on; 0 or 1: there from the start.</summary>
+		public int entryTurn;
+		/// <summary>A gimmick's trigger, what it does and how many times it can.</summary>
+		public EEventTrigger trigger;
+		public EEventType eventType;
+		public int triggerCount = 1;
+		/// <summary>What it leaves when it dies, or gives when picked up.</summary>
+		public Unit.UnitDrop drop;
 	}
 }

@@ -20,6 +20,10 @@ namespace SRPG
 		public int spd;
 		public int mov;
 		public int jump;
+		/// <summary>Chances in percent: to miss a hit on it, of a critical hit it deals, to guard a hit.</summary>
+		public int avoid;
+		public int cri;
+		public int guard;
 		public JobData[] Jobs = new JobData[0];
 		/// <summary>Index into Jobs of the job the unit has on.</summary>
 		public int job;

@@ -1,12 +1,26 @@
-// Stand-in for the game's in-battle popups (damage numbers, skill name plate, buff and condition texts): they keep what they are set to and draw nothing.
+// Stand-in for the game's in-battle popups (damage numbers, skill name plate, buff and condition texts): they keep what they are set to and draw nothing; a number goes away on its own.
 using UnityEngine;
 
 namespace SRPG
 {
+	/// <summary>A number shown for a while; then the popup is gone.</summary>
 	public class DamagePopup : MonoBehaviour
 	{
+		private const float SHOW_TIME = 1f;
+
+		private float mTime;
+
 		public int Value;
 		public Color DigitColor = Color.white;
+
+		private void Update()
+		{
+			mTime += Time.deltaTime;
+			if (mTime >= SHOW_TIME)
+			{
+				Destroy(gameObject);
+			}
+		}
 	}
 
 	public class SkillNamePlate : MonoBehaviour

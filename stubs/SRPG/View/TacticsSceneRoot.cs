@@ -28,9 +28,6 @@ namespace SRPG
 		private GameObject mGround;
 		private Dictionary<int, GridLayer> mGridLayers = new Dictionary<int, GridLayer>();
 
-		/// <summary>The battle whose current map a root builds its ground for, when the root comes alive; the screen sets it.</summary>
-		public static BattleCore Battle;
-
 		public GameObject ActorRoot;
 		public GameObject NavigationRoot;
 		public bool GridLinesEnabled = true;
@@ -52,9 +49,11 @@ namespace SRPG
 				NavigationRoot = new GameObject("Navigation");
 				NavigationRoot.transform.SetParent(transform, false);
 			}
-			if (Battle != null && Battle.CurrentMap != null)
+			// The ground is the current map of the screen's battle, as the root comes alive.
+			BattleCore battle = SceneBattle.Instance != null ? SceneBattle.Instance.Battle : null;
+			if (battle != null && battle.CurrentMap != null)
 			{
-				BuildGround(Battle.CurrentMap);
+				BuildGround(battle.CurrentMap);
 			}
 		}
 

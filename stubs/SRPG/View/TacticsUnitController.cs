@@ -82,6 +82,7 @@ namespace SRPG
 		// Overlays: HP gauge, owner index, cursor, aura and icons.
 		private UnitGauge mGauge;
 		private int mVisibleHP;
+		private int mGaugeHP;
 		private int mHPChangeYosou;
 		private HPGaugeModes mHPGaugeMode;
 		private GameObject mOwnerIndex;
@@ -128,7 +129,7 @@ namespace SRPG
 
 		public int VisibleHPValue { get { return mVisibleHP; } }
 
-		public bool IsHPGaugeChanging { get { return mUnit != null && mVisibleHP != CurrentHP; } }
+		public bool IsHPGaugeChanging { get { return mUnit != null && mVisibleHP != mGaugeHP; } }
 
 		public RectTransform HPGaugeTransform { get { return mGauge != null ? mGauge.GetComponent<RectTransform>() : null; } }
 
@@ -201,11 +202,11 @@ namespace SRPG
 			{
 				ResetRotation();
 			}
-			if (mUnit != null && mVisibleHP != CurrentHP)
+			if (IsHPGaugeChanging)
 			{
 				int max = Mathf.Max(1, (int)mUnit.MaximumStatus.param.hp);
 				int step = Mathf.Max(1, Mathf.RoundToInt(max * dt / HP_GAUGE_TIME));
-				mVisibleHP = (int)Mathf.MoveTowards(mVisibleHP, CurrentHP, step);
+				mVisibleHP = (int)Mathf.MoveTowards(mVisibleHP, mGaugeHP, step);
 			}
 			if (mVesselSpeed > 0f)
 			{
@@ -420,10 +421,21 @@ namespace SRPG
 			yield return new WaitForSeconds(seconds);
 		}
 
-		/// <summary>Plays the logged skill: a wind-up, the hit on its targets, then the recovery.</summary>
+		/// <summary>Plays the logged skill: a wind-up, the hit on its targets, then the recovery. The targets learn from the log how they take the hit.</summary>
 		public void StartSkill(LogSkill log)
 		{
 			mSkillSequence = new SkillSequence();
+			foreach (BattleCore.UnitResult result in log.targets)
+			{
+				TacticsUnitController target = Find(result.unit);
+				if (target != null)
+				{
+					target.ShouldDodgeHits = result.is_avoid;
+					target.ShouldDefendHits = result.is_guard;
+					target.ShowCriticalEffectOnHit = result.is_critical;
+					target.DrainGemsOnHit = result.mp_damage;
+				}
+			}
 			PlayAction(SkillAsync(log));
 			mSkillPlaying = true;
 		}
@@ -431,8 +443,59 @@ namespace SRPG
 		private IEnumerator SkillAsync(LogSkill log)
 		{
 			yield return new WaitForSeconds(SKILL_WINDUP_TIME);
-			// The hit lands here: each target's result from the log goes to the screen's popups.
+			foreach (BattleCore.UnitResult result in log.targets)
+			{
+				TacticsUnitController target = Find(result.unit);
+				if (target != null)
+				{
+					target.TakeHit(result);
+				}
+			}
 			yield return new WaitForSeconds(SKILL_RECOVER_TIME);
+		}
+
+		private static TacticsUnitController Find(Unit unit)
+		{
+			return Instances.Find(c => c.mUnit == unit);
+		}
+
+		/// <summary>The hit reaches this unit: the screen pops up what it did over the unit, and the gauge moves to the hp after it.</summary>
+		private void TakeHit(BattleCore.UnitResult result)
+		{
+			SceneBattle scene = SceneBattle.Instance;
+			Vector3 pos = CenterPosition;
+			mGaugeHP = Mathf.Clamp(mGaugeHP - result.hp_damage + result.hp_heal, 0, (int)mUnit.MaximumStatus.param.hp);
+			if (scene == null)
+			{
+				return;
+			}
+			if (ShouldPerfectDodge && scene.HasPerfectAvoidPopup)
+			{
+				scene.PopupPefectAvoid(pos);
+			}
+			else if (ShouldDodgeHits || ShouldPerfectDodge)
+			{
+				scene.PopupMiss(pos);
+			}
+			else
+			{
+				if (ShowCriticalEffectOnHit)
+				{
+					scene.PopupCritical(pos);
+				}
+				if (ShouldDefendHits)
+				{
+					scene.PopupGuard(pos);
+				}
+				if (result.hp_damage > 0)
+				{
+					scene.PopupDamageNumber(pos, result.hp_damage);
+				}
+				if (result.hp_heal > 0)
+				{
+					scene.PopupHpHealNumber(pos, result.hp_heal);
+				}
+			}
 		}
 
 		public bool IsStartSkill()
@@ -556,10 +619,10 @@ namespace SRPG
 			}
 		}
 
-		/// <summary>The gauge shows the unit's hp at once, with no preview.</summary>
+		/// <summary>The gauge shows the unit's hp at once, with no preview; later it moves only at the hits the view plays.</summary>
 		public void ResetHPGauge()
 		{
-			mVisibleHP = CurrentHP;
+			mVisibleHP = mGaugeHP = CurrentHP;
 			mHPChangeYosou = mVisibleHP;
 			mHPGaugeMode = HPGaugeModes.Normal;
 		}
