@@ -36,6 +36,7 @@ public static class BattleHost
 			Logs.Add(log);
 			Print("log " + Describe(log));
 		};
+		ProgressWindow.Title = null;
 		Scene.StartQuest(questID);
 		return Scene;
 	}
@@ -64,6 +65,8 @@ public static class BattleHost
 		Start(o["arg0"], o["arg1"], auto);
 		PlayerData player = GameManager.Instance.Player;
 		int stamina = player.Stamina;
+		EngineLoop.RunUntil(() => ProgressWindow.Title != null, 10);
+		Console.WriteLine("progress window: " + ProgressWindow.Title);
 		for (int i = 0; i < frames && !QuestLeft; i++)
 		{
 			if (!auto)
@@ -104,7 +107,8 @@ public static class BattleHost
 			string s = "LogSkill " + skill.self.UnitName + " " + skill.skill.Name + " at " + skill.pos;
 			foreach (BattleCore.UnitResult r in skill.targets)
 			{
-				s += string.Format(" [{0}: -{1} +{2} hp {3}]", r.unit.UnitName, r.hp_damage, r.hp_heal, r.unit.CurrentStatus.param.hp);
+				s += string.Format(" [{0}: -{1} +{2} hp {3}{4}{5}{6}]", r.unit.UnitName, r.hp_damage, r.hp_heal, r.unit.CurrentStatus.param.hp,
+					r.is_avoid ? " miss" : "", r.is_critical ? " critical" : "", r.is_guard ? " guard" : "");
 			}
 			return s;
 		}

@@ -468,7 +468,8 @@ namespace SRPG
 
 		/// <summary>
 		/// How much the AI wants to use skill on target: a revive most, then a heal of an ally below half hp, then a
-		/// shield for the unshielded ally a foe can reach soonest, then the hit that deals the most (a kill first, shields count as hit); 0: not at all.
+		/// shield for the unshielded ally a foe can reach soonest, then the hit that deals the most (a kill first; a hit
+		/// a shield takes still counts); 0: not at all.
 		/// </summary>
 		private int ScoreAI(Unit unit, Unit target, SkillData skill)
 		{
@@ -484,8 +485,8 @@ namespace SRPG
 			if (param.shield_value > 0)
 			{
 				Unit foe = NearestFoe(target, target.x, target.y);
-				int d = foe != null ? Distance(target.x, target.y, foe.x, foe.y) : int.MaxValue;
-				return target.Shields.Count == 0 && d <= foe.CurrentStatus.param.mov + 1 ? 100 - d : 0;
+				int d = foe != null ? Distance(target.x, target.y, foe.x, foe.y) : 0;
+				return foe != null && target.Shields.Count == 0 && d <= foe.CurrentStatus.param.mov + 1 ? 100 - d : 0;
 			}
 			if (!param.IsDamagedSkill())
 			{
