@@ -64,6 +64,15 @@ namespace SRPG
 			}
 		}
 
+		/// <summary>What the UI's OK and back buttons ask of the current state.</summary>
+		public void RequestStateChange(StateTransitionTypes req)
+		{
+			if (mOnRequestStateChange != null)
+			{
+				mOnRequestStateChange(req);
+			}
+		}
+
 		public bool IsPause()
 		{
 			return Time.timeScale <= 0f;

@@ -55,8 +55,19 @@ namespace SRPG
 				if (self.mBattle.CurrentMap != null)
 				{
 					self.CreateUnitControllers();
+					self.LoadEventScript();
 					self.GotoMapStart();
 				}
+			}
+		}
+
+		/// <summary>The quest's event script, when the quest has events.</summary>
+		private void LoadEventScript()
+		{
+			if (mCurrentQuest.events != null && mCurrentQuest.events.Length > 0)
+			{
+				mEventScript = new GameObject("EventScript").AddComponent<EventScript>();
+				mEventScript.Triggers.AddRange(mCurrentQuest.events);
 			}
 		}
 

@@ -12,6 +12,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -54,6 +55,7 @@ public class RoomServer
 	public static readonly JsonSerializerOptions Options = new JsonSerializerOptions
 	{
 		IncludeFields = true,
+		Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
 		DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
 	};
 

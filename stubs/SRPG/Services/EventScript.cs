@@ -43,9 +43,17 @@ namespace SRPG
 			return Play("UnitStart");
 		}
 
+		private Dictionary<Unit, int> mSeenHP = new Dictionary<Unit, int>();
+
+		/// <summary>Plays once each time the unit's hp differs from when the script last saw it.</summary>
 		public Sequence OnUnitHPChange(TacticsUnitController controller)
 		{
-			return Play("UnitHPChange");
+			Unit unit = controller.Unit;
+			int hp = (int)unit.CurrentStatus.param.hp;
+			int seen;
+			bool changed = mSeenHP.TryGetValue(unit, out seen) && seen != hp;
+			mSeenHP[unit] = hp;
+			return changed ? Play("UnitHPChange") : null;
 		}
 
 		public Sequence OnQuestWin()

@@ -1,5 +1,13 @@
-// Stand-in for the game's network client and its room data: solo play, no room until the multiplay replacement joins one.
+// Stand-in for the game's network client and its room data: a client of the room server replacement in stubs/RoomServer.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading;
 using UnityEngine;
 
 namespace SRPG
@@ -44,6 +52,12 @@ namespace SRPG
 		}
 	}
 
+	/// <summary>
+	/// The client of the room server (stubs/RoomServer): one TCP link, one JSON object a line. A background thread
+	/// connects and reads; what it reads is queued under a lock and applied on the main thread, by Update and by the
+	/// calls that read the room (IsConnected, GetCurrentRoom, GetMyPlayer, GetRoomPlayerList and those built on it,
+	/// GetEvents). Sending happens on the main thread.
+	/// </summary>
 	public class MyPhoton : PunMonoSingleton<MyPhoton>
 	{
 		public enum SEND_TYPE
@@ -52,9 +66,20 @@ namespace SRPG
 			Resume,
 		}
 
+		public enum EVENT_CODE
+		{
+			/// <summary>A message another player sent to the room.</summary>
+			RoomMessage,
+			/// <summary>A player left the room (or lost its link).</summary>
+			PlayerLeft,
+			/// <summary>The room's players changed: one joined, left or started the quest.</summary>
+			PlayerList,
+		}
+
 		/// <summary>The room the client is in.</summary>
 		public class MyRoom
 		{
+			public string name;
 			/// <summary>The room's parameters (a JSON_MyPhotonRoomParam).</summary>
 			public string json;
 			public int playerCount;
@@ -68,51 +93,263 @@ namespace SRPG
 			public int playerIndex;
 			/// <summary>Whether the player has started the quest.</summary>
 			public bool start;
-			/// <summary>The player's parameters (a JSON_MyPhotonPlayerParam).</summary>
+			/// <summary>The player's parameters (a JSON_MyPhotonPlayerParam, with the server's playerID and playerIndex).</summary>
 			public string json;
 		}
 
-		/// <summary>A message sent to the room, kept until flushed.</summary>
-		private class SendData
+		/// <summary>Something that arrived from the room.</summary>
+		public class MyEvent
 		{
-			public string msg;
+			public EVENT_CODE code;
+			/// <summary>The sender of a message, the player who left; 0 for a player list.</summary>
+			public int playerID;
+			/// <summary>The message.</summary>
+			public string json;
 			public SEND_TYPE type;
 		}
 
+		/// <summary>One line of the wire (see stubs/RoomServer/RoomServer.cs).</summary>
+		private class Wire
+		{
+			public string op;
+			public string room;
+			public string json;
+			public string player;
+			public int pid;
+			public int idx;
+			public int type;
+			public bool start;
+			public Wire[] list;
+		}
+
+		/// <summary>One connection; lines from an older one are dropped.</summary>
+		private class Link
+		{
+			public TcpClient tcp = new TcpClient();
+			public StreamWriter writer;
+		}
+
+		private static readonly JsonSerializerOptions sOptions = new JsonSerializerOptions
+		{
+			IncludeFields = true,
+			Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+			DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
+		};
+
+		/// <summary>The room server, HOST:PORT.</summary>
+		public static string ServerAddress = "127.0.0.1:5055";
+
+		/// <summary>Set when the client joins a room; stays for the quest when the link drops.</summary>
 		public bool IsMultiPlay;
 		public int MyPlayerIndex;
+		private Link mLink;
 		private bool mConnected;
 		private MyRoom mRoom;
 		private MyPlayer mMyPlayer;
 		private List<MyPlayer> mPlayers = new List<MyPlayer>();
-		private List<SendData> mSendQueue = new List<SendData>();
+		private List<Wire> mSendQueue = new List<Wire>();
+		private List<MyEvent> mEvents = new List<MyEvent>();
+		private readonly object mInboxLock = new object();
+		private List<KeyValuePair<Link, Wire>> mInbox = new List<KeyValuePair<Link, Wire>>();
+
+		/// <summary>Connects to ServerAddress in the background; IsConnected tells when it is done.</summary>
+		public void StartConnect()
+		{
+			if (mLink != null)
+			{
+				return;
+			}
+			Link link = mLink = new Link();
+			string address = ServerAddress;
+			int colon = address.LastIndexOf(':');
+			string host = address.Substring(0, colon);
+			int port = int.Parse(address.Substring(colon + 1));
+			new Thread(() => Run(link, host, port)) { IsBackground = true, Name = "MyPhoton" }.Start();
+		}
+
+		/// <summary>The background thread: connects, then queues each line read until the link closes.</summary>
+		private void Run(Link link, string host, int port)
+		{
+			try
+			{
+				link.tcp.NoDelay = true;
+				link.tcp.Connect(host, port);
+				link.writer = new StreamWriter(link.tcp.GetStream(), new UTF8Encoding(false));
+				Post(link, new Wire { op = "connected" });
+				StreamReader reader = new StreamReader(link.tcp.GetStream(), new UTF8Encoding(false));
+				string line;
+				while ((line = reader.ReadLine()) != null)
+				{
+					Wire w;
+					try { w = JsonSerializer.Deserialize<Wire>(line, sOptions); }
+					catch (JsonException) { continue; }
+					if (w != null) Post(link, w);
+				}
+			}
+			catch (Exception) { }
+			Post(link, new Wire { op = "closed" });
+		}
+
+		private void Post(Link link, Wire w)
+		{
+			lock (mInboxLock) mInbox.Add(new KeyValuePair<Link, Wire>(link, w));
+		}
+
+		/// <summary>Applies what arrived (main thread).</summary>
+		private void Pump()
+		{
+			List<KeyValuePair<Link, Wire>> inbox;
+			lock (mInboxLock)
+			{
+				if (mInbox.Count == 0) return;
+				inbox = mInbox;
+				mInbox = new List<KeyValuePair<Link, Wire>>();
+			}
+			foreach (KeyValuePair<Link, Wire> item in inbox)
+			{
+				if (item.Key == mLink) Apply(item.Value);
+			}
+		}
+
+		private void Apply(Wire w)
+		{
+			if (w.op == "connected")
+			{
+				mConnected = true;
+			}
+			else if (w.op == "closed")
+			{
+				Disconnect();
+			}
+			else if (w.op == "joined")
+			{
+				mRoom = new MyRoom { name = w.room, json = w.json, playerCount = 1 };
+				mMyPlayer = new MyPlayer { playerID = w.pid, playerIndex = w.idx };
+				mPlayers = new List<MyPlayer> { mMyPlayer };
+				MyPlayerIndex = w.idx;
+				IsMultiPlay = true;
+			}
+			else if (w.op == "error")
+			{
+				Debug.LogWarning("[PUN] room server: " + w.json);
+			}
+			else if (mRoom == null)
+			{
+				// Left over from a room the client has left.
+			}
+			else if (w.op == "players")
+			{
+				List<MyPlayer> players = new List<MyPlayer>();
+				foreach (Wire p in w.list ?? new Wire[0])
+				{
+					MyPlayer player = new MyPlayer { playerID = p.pid, playerIndex = p.idx, start = p.start, json = p.json };
+					players.Add(player);
+					if (mMyPlayer != null && player.playerID == mMyPlayer.playerID) mMyPlayer = player;
+				}
+				mPlayers = players;
+				mRoom.playerCount = players.Count;
+				mEvents.Add(new MyEvent { code = EVENT_CODE.PlayerList });
+			}
+			else if (w.op == "left")
+			{
+				mEvents.Add(new MyEvent { code = EVENT_CODE.PlayerLeft, playerID = w.pid });
+			}
+			else if (w.op == "msg")
+			{
+				mEvents.Add(new MyEvent { code = EVENT_CODE.RoomMessage, playerID = w.pid, json = w.json, type = (SEND_TYPE)w.type });
+			}
+		}
+
+		/// <summary>Writes one line; a failed write drops the link.</summary>
+		private bool Write(Wire w)
+		{
+			if (!mConnected || mLink == null || mLink.writer == null)
+			{
+				return false;
+			}
+			try
+			{
+				mLink.writer.Write(JsonSerializer.Serialize(w, sOptions) + "\n");
+				mLink.writer.Flush();
+				return true;
+			}
+			catch (Exception)
+			{
+				Disconnect();
+				return false;
+			}
+		}
 
 		public bool IsConnected()
 		{
+			Pump();
 			return mConnected;
 		}
 
+		/// <summary>Closes the link; the room and its players are gone, the own player and MyPlayerIndex stay.</summary>
 		public void Disconnect()
 		{
+			if (mLink != null)
+			{
+				mLink.tcp.Close();
+				mLink = null;
+			}
 			mConnected = false;
 			mRoom = null;
-			mPlayers.Clear();
+			mPlayers = new List<MyPlayer>();
 			mSendQueue.Clear();
+		}
+
+		/// <summary>Asks to join the room by name, made with roomJson if new; playerJson is the own JSON_MyPhotonPlayerParam.
+		/// The room is there (GetCurrentRoom) once the server answers. False when not connected or in a room.</summary>
+		public bool JoinRoom(string roomName, string roomJson, string playerJson)
+		{
+			return IsConnected() && mRoom == null && Write(new Wire { op = "join", room = roomName, json = roomJson, player = playerJson });
+		}
+
+		/// <summary>Leaves the room, keeping the link; the others are told.</summary>
+		public void LeaveRoom()
+		{
+			if (mRoom != null)
+			{
+				Write(new Wire { op = "leave" });
+			}
+			mRoom = null;
+			mPlayers = new List<MyPlayer>();
+			mSendQueue.Clear();
+		}
+
+		/// <summary>Sets the own start flag; it shows in the player list once the server has it.</summary>
+		public bool StartQuest()
+		{
+			return GetCurrentRoom() != null && Write(new Wire { op = "start" });
+		}
+
+		/// <summary>What arrived since the last call, in order.</summary>
+		public List<MyEvent> GetEvents()
+		{
+			Pump();
+			List<MyEvent> events = mEvents;
+			mEvents = new List<MyEvent>();
+			return events;
 		}
 
 		public MyRoom GetCurrentRoom()
 		{
+			Pump();
 			return mRoom;
 		}
 
 		public MyPlayer GetMyPlayer()
 		{
+			Pump();
 			return mMyPlayer;
 		}
 
-		/// <summary>The players in the room; empty when in no room.</summary>
+		/// <summary>The players in the room by playerIndex; empty when in no room.</summary>
 		public List<MyPlayer> GetRoomPlayerList()
 		{
+			Pump();
 			return mRoom == null ? new List<MyPlayer>() : new List<MyPlayer>(mPlayers);
 		}
 
@@ -126,6 +363,7 @@ namespace SRPG
 				if (param != null)
 				{
 					param.playerID = player.playerID;
+					param.playerIndex = player.playerIndex;
 					list.Add(param);
 				}
 			}
@@ -148,7 +386,8 @@ namespace SRPG
 
 		public bool IsOldestPlayer()
 		{
-			return mMyPlayer != null && mMyPlayer.playerID == GetOldestPlayer();
+			MyPlayer me = GetMyPlayer();
+			return me != null && me.playerID == GetOldestPlayer();
 		}
 
 		/// <summary>The room's host is the player in it longest.</summary>
@@ -157,25 +396,43 @@ namespace SRPG
 			return IsOldestPlayer();
 		}
 
-		/// <summary>Queues a message to the room; false when not connected to one. immediate sends it at once.</summary>
+		/// <summary>Queues a message to the room's other players; false when not connected to one. immediate sends it at once.</summary>
 		public bool SendRoomMessage(bool immediate, string msg, SEND_TYPE type = SEND_TYPE.Normal)
 		{
-			if (!mConnected || mRoom == null)
+			if (!IsConnected() || mRoom == null)
 			{
 				return false;
 			}
-			mSendQueue.Add(new SendData { msg = msg, type = type });
+			mSendQueue.Add(new Wire { op = "msg", json = msg, type = (int)type });
 			if (immediate)
 			{
 				SendFlush();
 			}
-			return true;
+			return mConnected;
 		}
 
-		/// <summary>Sends the queued messages (to the room server, once multiplay has one).</summary>
+		/// <summary>Sends the queued messages, in order.</summary>
 		public void SendFlush()
 		{
-			mSendQueue.Clear();
+			List<Wire> queue = mSendQueue;
+			mSendQueue = new List<Wire>();
+			foreach (Wire w in queue)
+			{
+				if (!Write(w)) break;
+			}
+		}
+
+		/// <summary>Each frame: applies what arrived and sends what is queued.</summary>
+		private void Update()
+		{
+			Pump();
+			SendFlush();
+		}
+
+		protected override void OnDestroy()
+		{
+			base.OnDestroy();
+			Disconnect();
 		}
 	}
 

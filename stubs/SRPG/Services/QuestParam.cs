@@ -24,6 +24,8 @@ namespace SRPG
 		/// <summary>Multiplay: how many of the players' units must have fallen before a continue can be offered.</summary>
 		public int multiDead;
 		public QuestMapParam map;
+		/// <summary>The events the quest's event script plays ("PostMapLoad", "Start", "UnitStart", "UnitHPChange", "QuestWin"); none: no script.</summary>
+		public string[] events = new string[0];
 
 		public bool IsScenario
 		{

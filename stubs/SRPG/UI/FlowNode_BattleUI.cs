@@ -93,11 +93,25 @@ namespace SRPG
 			goid.ID = id;
 		}
 
-		/// <summary>
-		/// The node has no inputs the screen uses.
-		/// </summary>
+		/// <summary>Input pins: the OK and back buttons of the item, skill, grid event and facing windows.</summary>
+		public const int PIN_NEXT = 100;
+		public const int PIN_CANCEL = 101;
+
+		/// <summary>A window's OK goes on to the next step, its back button cancels; the screen's current state decides what that means.</summary>
 		public override void OnActivate(int pinID)
 		{
+			if (SceneBattle.Instance == null)
+			{
+				return;
+			}
+			if (pinID == PIN_NEXT)
+			{
+				SceneBattle.Instance.RequestStateChange(SceneBattle.StateTransitionTypes.SEQUENCE_NEXT);
+			}
+			else if (pinID == PIN_CANCEL)
+			{
+				SceneBattle.Instance.RequestStateChange(SceneBattle.StateTransitionTypes.Cancel);
+			}
 		}
 
 		private void Notify(Pins pin)
