@@ -22,6 +22,8 @@ namespace SRPG
 		{
 			MapID = param.mapID;
 			BGMName = param.bgm;
+			WinMonitorCondition = param.winActions;
+			LoseMonitorCondition = param.loseActions;
 			Width = Math.Max(param.width, 1);
 			Height = Math.Max(param.height, 1);
 			mGrids = new Grid[Width * Height];
@@ -36,9 +38,9 @@ namespace SRPG
 		public string BGMName { get; private set; }
 		public int Width { get; private set; }
 		public int Height { get; private set; }
-		/// <summary>Actions the player side has to hold out to win; 0: no such condition (quests give none yet).</summary>
+		/// <summary>Actions the player side has to hold out to win; 0: no such condition (from the quest's map).</summary>
 		public int WinMonitorCondition { get; private set; }
-		/// <summary>Actions after which the player side loses; 0: no such condition (quests give none yet).</summary>
+		/// <summary>Actions after which the player side loses; 0: no such condition (from the quest's map).</summary>
 		public int LoseMonitorCondition { get; private set; }
 
 		/// <summary>The grid at (x, y); null outside the map.</summary>

@@ -57,6 +57,9 @@ namespace SRPG
 		/// <summary>Where the party's units stand at the start, in party order.</summary>
 		public QuestMapCell[] starts = new QuestMapCell[0];
 		public QuestEnemyParam[] enemies = new QuestEnemyParam[0];
+		/// <summary>Actions after which the player side wins / loses; 0: no such condition.</summary>
+		public int winActions;
+		public int loseActions;
 	}
 
 	/// <summary>A cell and a facing (EUnitDirection) on a quest's map.</summary>

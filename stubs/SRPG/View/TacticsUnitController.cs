@@ -85,6 +85,10 @@ namespace SRPG
 		private int mGaugeHP;
 		private int mHPChangeYosou;
 		private HPGaugeModes mHPGaugeMode;
+
+		/// <summary>The HP preview the screen set: the gauge's mode and the HP it shows.</summary>
+		public HPGaugeModes HPGaugeMode { get { return mHPGaugeMode; } }
+		public int HPChangeYosou { get { return mHPChangeYosou; } }
 		private GameObject mOwnerIndex;
 		private UnitCursor mCursor;
 		private GameObject mRenkeiAura;
