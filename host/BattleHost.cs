@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SRPG;
 using UnityEngine;
 
@@ -25,7 +26,12 @@ public static class BattleHost
 		new GameObject("EVENTSYSTEM", typeof(SRPG_TouchInputModule));
 		GameManager.Instance.LoadGameData(dataFile);
 		GameUtility.Config_UseAutoPlay.Value = auto;
+		if (System.IO.File.Exists(GlobalVars.LocalPlayerDataPath))
+		{
+			System.IO.File.Delete(GlobalVars.LocalPlayerDataPath);
+		}
 		Scene = new GameObject("SceneBattle").AddComponent<SceneBattle>();
+		Scene.EnableRequiredAssetsPreloading = GameUtility.Config_UseAssetBundles.Value;
 		Scene.StateEntered += name =>
 		{
 			States.Add(name);
@@ -62,6 +68,12 @@ public static class BattleHost
 			GlobalVars.SelectedPartyIndex = int.Parse(o["party"]);
 		}
 		GlobalVars.SelectedFriendID = o.ContainsKey("friend") ? o["friend"] : null;
+		BattleCore.SuspendFile = o.ContainsKey("suspend") ? o["suspend"] : null;
+		GameUtility.Config_AutoRetry.Value = o.ContainsKey("auto-retry");
+		GameUtility.Config_UseAssetBundles.Value = o.ContainsKey("bundles");
+		AssetManager.AssetRevision = o.ContainsKey("revision") ? int.Parse(o["revision"]) : 0;
+		GameServer.Received.Clear();
+		AssetManager.LoadedPaths.Clear();
 		Start(o["arg0"], o["arg1"], auto);
 		PlayerData player = GameManager.Instance.Player;
 		int stamina = player.Stamina;
@@ -83,6 +95,20 @@ public static class BattleHost
 		{
 			Console.WriteLine("killed: " + kill.Key + " x" + kill.Value);
 		}
+		foreach (string request in GameServer.Received)
+		{
+			Console.WriteLine("server received: " + request);
+		}
+		if (BattleCore.SuspendFile != null)
+		{
+			Console.WriteLine("suspend data: " + (System.IO.File.Exists(BattleCore.SuspendFile) ? "kept in " + BattleCore.SuspendFile : "none"));
+		}
+		if (GameUtility.Config_UseAssetBundles.Value)
+		{
+			Console.WriteLine("asset cache: " + string.Join(", ", System.IO.Directory.GetFiles(AssetDownloadCache.CachePath).Select(System.IO.Path.GetFileName).OrderBy(n => n)));
+			Console.WriteLine("loaded from the cache: " + string.Join(", ", AssetManager.LoadedPaths.Where(p => p.StartsWith(AssetDownloadCache.CachePath)).Select(System.IO.Path.GetFileName)));
+		}
+		Console.WriteLine("player data committed: " + System.IO.File.Exists(GlobalVars.LocalPlayerDataPath));
 		return 0;
 	}
 

@@ -44,9 +44,15 @@ namespace SRPG
 		public static List<int> SelectedMultiPlayerUnitIDs;
 		public static Json_Battle MultiPlayBattleCont;
 
-		/// <summary>Writes the player's data that the quest start changed (stamina, challenged quests).</summary>
+		/// <summary>Writes the player's data that the quest start changed (stamina, challenged quests) to the device.</summary>
 		public static void CommitLocalPlayerData()
 		{
+			System.IO.File.WriteAllText(LocalPlayerDataPath, UnityEngine.JsonUtility.ToJson(GameManager.Instance.Player));
+		}
+
+		public static string LocalPlayerDataPath
+		{
+			get { return System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "player.json"); }
 		}
 	}
 }

@@ -16,6 +16,7 @@ namespace SRPG
 		private void Awake()
 		{
 			Instance = this;
+			mBattle.UnitsBuilt += OnUnitsBuilt;
 			for (int i = 0; i < mUnitMarkers.Length; i++)
 			{
 				mUnitMarkers[i] = new List<GameObject>();
@@ -31,6 +32,7 @@ namespace SRPG
 		/// <summary>Starts a quest; with no battle data it is built from the selected party and friend.</summary>
 		public void StartQuest(string questID, Json_Battle jsonBtl = null)
 		{
+			mIsAutoRetry = GameUtility.Config_AutoRetry.Value;
 			StartCoroutine(StartQuestAsync(questID, jsonBtl));
 		}
 

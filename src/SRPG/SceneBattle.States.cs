@@ -54,7 +54,10 @@ namespace SRPG
 				}
 				if (self.mBattle.CurrentMap != null)
 				{
-					self.CreateUnitControllers();
+					if (self.mTacticsUnits.Count == 0)
+					{
+						self.CreateUnitControllers();
+					}
 					self.LoadEventScript();
 					self.GotoMapStart();
 				}
@@ -71,9 +74,24 @@ namespace SRPG
 			}
 		}
 
-		/// <summary>A view for every unit on the map; the map load places them.</summary>
+		/// <summary>The battle's units were built anew (an arena reset): new views, once the UI is up.</summary>
+		private void OnUnitsBuilt()
+		{
+			if (mBattleUI != null)
+			{
+				CreateUnitControllers();
+			}
+		}
+
+		/// <summary>A view for every unit on the map, in place of any views before; the map load places them.</summary>
 		private void CreateUnitControllers()
 		{
+			foreach (TacticsUnitController old in TacticsUnitController.Instances.ToArray())
+			{
+				Destroy(old.gameObject);
+			}
+			mTacticsUnits.Clear();
+			mUnitsInBattle.Clear();
 			foreach (Unit unit in mBattle.AllUnits)
 			{
 				if (unit.IsDead || !unit.IsEntry)
@@ -202,9 +220,12 @@ namespace SRPG
 		{
 			public override void Begin(SceneBattle self)
 			{
-				BattleCore.QuestResult result = self.mCurrentQuest.IsScenario ? BattleCore.QuestResult.Win : self.mBattle.GetQuestResult();
-				GlobalVars.LastQuestResult.Set(result);
-				self.SaveResult();
+				// An arena quest saved its result before the replay.
+				if (!self.IsPlayingArenaQuest)
+				{
+					self.SaveResult();
+				}
+				GlobalVars.LastQuestResult.Set(self.QuestResultNow);
 				self.GotoState<State_ExitQuest>();
 			}
 		}
@@ -219,26 +240,39 @@ namespace SRPG
 			}
 		}
 
+		/// <summary>A scenario quest is won by playing it; a battle by its rules.</summary>
+		private BattleCore.QuestResult QuestResultNow
+		{
+			get { return mCurrentQuest.IsScenario ? BattleCore.QuestResult.Win : mBattle.GetQuestResult(); }
+		}
+
 		/// <summary>Keeps what the quest earned in the player's data.</summary>
 		private void SaveResult()
 		{
 			PlayerData player = GameManager.Instance.Player;
-			BattleCore.QuestResult result = GlobalVars.LastQuestResult;
-			if (result == BattleCore.QuestResult.Win)
+			if (QuestResultNow == BattleCore.QuestResult.Win)
 			{
 				player.MarkQuestCleared(mCurrentQuest.iname);
 			}
 			player.Gold += GoldCount;
 		}
 
+		/// <summary>Sends the result to the server; ArenaEndFinish leaves 1 once the server has answered.</summary>
 		private void SubmitResult()
 		{
+			StartCoroutine(SubmitResultAsync());
+		}
+
+		private IEnumerator SubmitResultAsync()
+		{
+			yield return GameServer.Send("btl/end", mCurrentQuest.iname + " " + GlobalVars.LastQuestResult.Get());
 			ArenaEndFinish = 0;
 		}
 
+		/// <summary>Asks the server to replay the quest on its own once it ends.</summary>
 		private IEnumerator requestAutoRetry()
 		{
-			yield break;
+			yield return GameServer.Send("btl/auto_retry", mCurrentQuest.iname);
 		}
 
 		private IEnumerator DownloadQuestAsync(QuestParam quest)
@@ -250,8 +284,15 @@ namespace SRPG
 			}
 		}
 
+		/// <summary>Starts downloading the assets of the quest after this one, while this one is played.</summary>
 		private void StartDownloadNextQuestAsync()
 		{
+			List<QuestParam> quests = GameManager.Instance.Quests;
+			int next = quests.IndexOf(mCurrentQuest) + 1;
+			if (GameUtility.Config_UseAssetBundles.Value && AssetManager.AssetRevision > 0 && 0 < next && next < quests.Count)
+			{
+				AssetDownloader.DownloadQuest(quests[next]);
+			}
 		}
 
 		/// <summary>Plays the skill at the head of the log: the caster's controller hands each hit to the popups.</summary>

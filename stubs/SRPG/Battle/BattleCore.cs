@@ -61,6 +61,8 @@ namespace SRPG
 		public int Seed { get; set; }
 		public int DamageSeed { get; set; }
 		public bool AllLoaded { get; private set; }
+		/// <summary>Called each time the battle's units are built anew (a quest start, an arena reset).</summary>
+		public event Action UnitsBuilt;
 		public string[] ArgPreloadingUnitIDs { get; private set; }
 		public bool IsMapCommand { get; private set; }
 		public bool IsAutoBattle { get; set; }
@@ -143,6 +145,10 @@ namespace SRPG
 			}
 			ArgPreloadingUnitIDs = ids.ToArray();
 			AllLoaded = true;
+			if (UnitsBuilt != null)
+			{
+				UnitsBuilt();
+			}
 			return true;
 		}
 
@@ -203,22 +209,6 @@ namespace SRPG
 			IsMapCommand = false;
 			mLogs.Add(new LogMapStart());
 			QueueNextUnit();
-		}
-
-		/// <summary>No suspended battle is kept by the stand-in, so there is never one to resume.</summary>
-		public bool CheckEnableSuspendStart()
-		{
-			return false;
-		}
-
-		public bool LoadSuspendData()
-		{
-			return false;
-		}
-
-		public bool SuspendStart()
-		{
-			return false;
 		}
 
 		/// <summary>Starts the turn of the unit the last LogUnitStart named.</summary>
@@ -297,6 +287,7 @@ namespace SRPG
 				mEnded = true;
 				IsMapCommand = false;
 				mLogs.Add(new LogMapEnd { result = result });
+				ClearSuspendData();
 			}
 			return mEnded;
 		}
@@ -325,6 +316,7 @@ namespace SRPG
 			if (mNextUnit != null)
 			{
 				mLogs.Add(new LogUnitStart { self = mNextUnit });
+				SaveSuspendData();
 			}
 			else if (!mEnded)
 			{

@@ -7,8 +7,16 @@ public class AssetManager
 {
 	public static int AssetRevision;
 
+	private static readonly AssetBundleSceneLoader sBundleLoader = new AssetBundleSceneLoader();
+
 	/// <summary>The loader in use: an AssetBundleSceneLoader when assets come from downloaded bundles, null when they come from Resources.</summary>
-	public static object Loader;
+	public static object Loader
+	{
+		get { return GameUtility.Config_UseAssetBundles.Value ? sBundleLoader : null; }
+	}
+
+	/// <summary>The paths loaded so far, oldest first.</summary>
+	public static readonly System.Collections.Generic.List<string> LoadedPaths = new System.Collections.Generic.List<string>();
 
 	/// <summary>Loads finish at once, so no load is ever left pending.</summary>
 	public static bool IsLoadingAssets
@@ -18,6 +26,7 @@ public class AssetManager
 
 	public static T Load<T>(string path) where T : UnityEngine.Object
 	{
+		LoadedPaths.Add(path);
 		return Resources.Load(path, typeof(T)) as T;
 	}
 

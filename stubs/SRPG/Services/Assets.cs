@@ -1,5 +1,6 @@
 // Stand-in for the game's asset paths, downloads and load requests: nothing is downloaded, loads come from the Resources folder.
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
@@ -18,14 +19,41 @@ namespace SRPG
 		}
 	}
 
-	/// <summary>Nothing is downloaded: every asset is already at hand, so a download ends as it starts.</summary>
+	/// <summary>Downloads a quest's assets (its map and its enemies' units) into the cache, on a background thread.</summary>
 	public static class AssetDownloader
 	{
-		public static bool isDownloading;
+		private static System.Threading.Tasks.Task sDownload;
+
+		public static bool isDownloading
+		{
+			get { return sDownload != null && !sDownload.IsCompleted; }
+		}
 
 		public static void DownloadQuest(QuestParam quest)
 		{
-			isDownloading = false;
+			List<string> names = new List<string>();
+			if (quest.map != null)
+			{
+				names.Add(quest.map.mapID);
+				foreach (QuestEnemyParam enemy in quest.map.enemies)
+				{
+					names.Add(enemy.iname);
+				}
+			}
+			string cache = AssetDownloadCache.CachePath;
+			System.Threading.Tasks.Task previous = sDownload;
+			sDownload = System.Threading.Tasks.Task.Run(() =>
+			{
+				if (previous != null)
+				{
+					previous.Wait();
+				}
+				Directory.CreateDirectory(cache);
+				foreach (string name in names)
+				{
+					File.WriteAllText(cache + name, name);
+				}
+			});
 		}
 	}
 

@@ -18,6 +18,8 @@ namespace SRPG
 
 		public static readonly BoolConfig Config_UseAssetBundles = new BoolConfig();
 		public static readonly BoolConfig Config_UseAutoPlay = new BoolConfig();
+		/// <summary>Replays the quest on its own after it ends.</summary>
+		public static readonly BoolConfig Config_AutoRetry = new BoolConfig();
 
 		/// <summary>Whether the device's screen is kept from sleeping.</summary>
 		public static bool NeverSleep;
