@@ -30,6 +30,7 @@ public static class BattleHost
 		{
 			System.IO.File.Delete(GlobalVars.LocalPlayerDataPath);
 		}
+		MultiHost.Join(questID);
 		Scene = new GameObject("SceneBattle").AddComponent<SceneBattle>();
 		Scene.EnableRequiredAssetsPreloading = GameUtility.Config_UseAssetBundles.Value;
 		Scene.StateEntered += name =>
@@ -60,6 +61,10 @@ public static class BattleHost
 
 	public static int Run(Dictionary<string, string> o)
 	{
+		if (o.ContainsKey("room"))
+		{
+			return MultiHost.Run(o);
+		}
 		Quiet = false;
 		bool auto = o.ContainsKey("auto");
 		int frames = o.ContainsKey("frames") ? int.Parse(o["frames"]) : 20000;

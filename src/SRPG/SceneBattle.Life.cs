@@ -39,6 +39,7 @@ namespace SRPG
 		private void Update()
 		{
 			UpdateStateMachine();
+			UpdateMultiPlay();
 			UpdateGoodJob();
 			if (mUpdateCameraPosition)
 			{

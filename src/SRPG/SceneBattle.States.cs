@@ -120,6 +120,10 @@ namespace SRPG
 				while (self.mBattle.Logs.Num > 0)
 				{
 					BattleLog log = self.mBattle.Logs.Peek;
+					if (self.GotoMultiPlayState(log))
+					{
+						return;
+					}
 					if (log is LogUnitStart)
 					{
 						self.GotoState<State_PreUnitStart>();
@@ -195,15 +199,28 @@ namespace SRPG
 			}
 		}
 
-		/// <summary>Another player's unit: its inputs arrive and MultiPlayerUnit replays them.</summary>
+		/// <summary>Another player's unit: its inputs arrive and its MultiPlayerUnit replays them (it leaves the state).</summary>
 		private class State_MapCommandMultiPlay : State<SceneBattle>
 		{
+			public override void Begin(SceneBattle self)
+			{
+				self.HideGrid();
+				self.mMultiPlayer.ForEach(p => p.Begin(self));
+			}
+
 			public override void Update(SceneBattle self)
 			{
-				foreach (MultiPlayerUnit unit in self.mMultiPlayerUnit.ToArray())
+				self.mMultiPlayer.ForEach(p => p.Update(self));
+				MultiPlayerUnit unit = self.mMultiPlayerUnit.Find(u => u.Unit == self.Battle.CurrentUnit);
+				if (unit != null)
 				{
 					unit.Update(self);
 				}
+			}
+
+			public override void End(SceneBattle self)
+			{
+				self.mMultiPlayer.ForEach(p => p.End(self));
 			}
 		}
 

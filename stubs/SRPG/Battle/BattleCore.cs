@@ -313,6 +313,11 @@ namespace SRPG
 				EnterUnits();
 				mNextUnit = FindTurnUnit(0);
 			}
+			foreach (Unit unit in mUnits)
+			{
+				// The unit due next is the charged one (resume info carries it to a returning player).
+				unit.ChargeTime = unit == mNextUnit ? 1 : 0;
+			}
 			if (mNextUnit != null)
 			{
 				mLogs.Add(new LogUnitStart { self = mNextUnit });
@@ -548,11 +553,20 @@ namespace SRPG
 		/// <summary>Gives out turns again after a resume (resume: the resumed state is taken over); force queues a turn even if one is queued.</summary>
 		public void StartOrder(bool resume, bool force)
 		{
+			// Resumed: the charged unit's turn comes next.
+			Unit charged = resume ? mUnits.Find(u => u.ChargeTime > 0 && u.IsControl && u.IsEntry) : null;
 			if (resume)
 			{
 				ResumeState = Network.ResumeStates.Success;
 			}
-			if (!mEnded && (force || !mLogs.Contains<LogUnitStart>()))
+			if (charged != null && !mEnded)
+			{
+				mLogs.Clear();
+				mCurrentUnit = null;
+				mNextUnit = charged;
+				mLogs.Add(new LogUnitStart { self = charged });
+			}
+			else if (!mEnded && (force || !mLogs.Contains<LogUnitStart>()))
 			{
 				QueueNextUnit();
 			}

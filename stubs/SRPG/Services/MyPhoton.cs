@@ -142,6 +142,9 @@ namespace SRPG
 		/// <summary>Set when the client joins a room; stays for the quest when the link drops.</summary>
 		public bool IsMultiPlay;
 		public int MyPlayerIndex;
+		/// <summary>Set when the room's other players had already started the quest as this client joined: it returns to their running battle.</summary>
+		public bool IsRejoin;
+		private bool mFirstPlayerList;
 		private Link mLink;
 		private bool mConnected;
 		private MyRoom mRoom;
@@ -160,6 +163,7 @@ namespace SRPG
 				return;
 			}
 			Link link = mLink = new Link();
+			mRoom = null;
 			string address = ServerAddress;
 			int colon = address.LastIndexOf(':');
 			string host = address.Substring(0, colon);
@@ -228,6 +232,8 @@ namespace SRPG
 				mPlayers = new List<MyPlayer> { mMyPlayer };
 				MyPlayerIndex = w.idx;
 				IsMultiPlay = true;
+				IsRejoin = false;
+				mFirstPlayerList = true;
 			}
 			else if (w.op == "error")
 			{
@@ -248,6 +254,8 @@ namespace SRPG
 				}
 				mPlayers = players;
 				mRoom.playerCount = players.Count;
+				IsRejoin |= mFirstPlayerList && players.Exists(p => p.start && p != mMyPlayer);
+				mFirstPlayerList = false;
 				mEvents.Add(new MyEvent { code = EVENT_CODE.PlayerList });
 			}
 			else if (w.op == "left")
@@ -286,7 +294,7 @@ namespace SRPG
 			return mConnected;
 		}
 
-		/// <summary>Closes the link; the room and its players are gone, the own player and MyPlayerIndex stay.</summary>
+		/// <summary>Closes the link; the room's players are gone, the room (as last seen), the own player and MyPlayerIndex stay.</summary>
 		public void Disconnect()
 		{
 			if (mLink != null)
@@ -295,7 +303,6 @@ namespace SRPG
 				mLink = null;
 			}
 			mConnected = false;
-			mRoom = null;
 			mPlayers = new List<MyPlayer>();
 			mSendQueue.Clear();
 		}
@@ -346,11 +353,11 @@ namespace SRPG
 			return mMyPlayer;
 		}
 
-		/// <summary>The players in the room by playerIndex; empty when in no room.</summary>
+		/// <summary>The players in the room by playerIndex; empty when in no room or not connected.</summary>
 		public List<MyPlayer> GetRoomPlayerList()
 		{
 			Pump();
-			return mRoom == null ? new List<MyPlayer>() : new List<MyPlayer>(mPlayers);
+			return mRoom == null || !mConnected ? new List<MyPlayer>() : new List<MyPlayer>(mPlayers);
 		}
 
 		/// <summary>The parameters of the players in the room who have started.</summary>

@@ -32,6 +32,11 @@ namespace SRPG
 		{
 			Transform t = transform;
 			StampWindow = UIUtility.Child(t, StampWindow, "StampWindow");
+			if (StampWindow.Prefabs == null)
+			{
+				// The window's stamps: blank placeholder prefabs.
+				StampWindow.Prefabs = new GameObject[] { Resources.Load<GameObject>("UI/Stamp0"), Resources.Load<GameObject>("UI/Stamp1") };
+			}
 			SelectRevive = UIUtility.Child(t, SelectRevive, "SelectRevive");
 			WaitRevive = UIUtility.Child(t, WaitRevive, "WaitRevive");
 			SelectContinue = UIUtility.Child(t, SelectContinue, "SelectContinue");
