@@ -12,52 +12,11 @@ using UnityEngine;
 
 namespace SRPG
 {
-	/// <summary>One component of T for the whole game, found or made on first use (the network client's singleton base).</summary>
-	public abstract class PunMonoSingleton<T> : MonoBehaviour where T : PunMonoSingleton<T>
+	/// <summary>The network client's singleton base: one component of T for the whole game, as the game's other singletons.</summary>
+	public abstract class PunMonoSingleton<T> : GR.MonoSingleton<T> where T : PunMonoSingleton<T>
 	{
-		private static T sInstance;
-
-		public static T Instance
-		{
-			get
-			{
-				if (sInstance == null)
-				{
-					sInstance = FindObjectOfType<T>();
-					if (sInstance == null)
-					{
-						sInstance = new GameObject(typeof(T).Name).AddComponent<T>();
-					}
-				}
-				return sInstance;
-			}
-		}
-
-		protected virtual void Awake()
-		{
-			if (sInstance != null && sInstance != this)
-			{
-				Destroy(this);
-				return;
-			}
-			sInstance = (T)this;
-		}
-
-		protected virtual void OnDestroy()
-		{
-			if (sInstance == this)
-			{
-				sInstance = null;
-			}
-		}
 	}
 
-	/// <summary>
-	/// The client of the room server (stubs/RoomServer): one TCP link, one JSON object a line. A background thread
-	/// connects and reads; what it reads is queued under a lock and applied on the main thread, by Update and by the
-	/// calls that read the room (IsConnected, GetCurrentRoom, GetMyPlayer, GetRoomPlayerList and those built on it,
-	/// GetEvents). Sending happens on the main thread.
-	/// </summary>
 	public class MyPhoton : PunMonoSingleton<MyPhoton>
 	{
 		public enum SEND_TYPE
@@ -436,9 +395,12 @@ namespace SRPG
 			SendFlush();
 		}
 
-		protected override void OnDestroy()
+		protected override void Initialize()
 		{
-			base.OnDestroy();
+		}
+
+		protected override void Release()
+		{
 			Disconnect();
 		}
 	}
