@@ -403,8 +403,8 @@ namespace SRPG
 		public int Count;
 	}
 
-	/// <summary>A stat buff or debuff a skill left on a unit.</summary>
-	public class BuffAttachment
+	/// <summary>What a skill left on a unit: who used it, when it is checked and how long it lasts.</summary>
+	public class SkillAttachment
 	{
 		public Unit user;
 		public Unit CheckTarget;
@@ -412,22 +412,20 @@ namespace SRPG
 		public int UseCondition;
 		public int turn;
 		public bool IsPassive;
-		public int BuffType;
-		public int CalcType;
 		public SkillData skill;
 	}
 
-	/// <summary>A condition (poison, stun...) a skill left on a unit.</summary>
-	public class CondAttachment
+	/// <summary>A stat buff or debuff a skill left on a unit.</summary>
+	public class BuffAttachment : SkillAttachment
 	{
-		public Unit user;
-		public Unit CheckTarget;
-		public int CheckTiming;
-		public int UseCondition;
-		public int turn;
-		public bool IsPassive;
+		public int BuffType;
+		public int CalcType;
+	}
+
+	/// <summary>A condition (poison, stun...) a skill left on a unit.</summary>
+	public class CondAttachment : SkillAttachment
+	{
 		public int CondType;
 		public EUnitCondition Condition;
-		public SkillData skill;
 	}
 }
