@@ -20,8 +20,6 @@ public class StateMachine<T>
 		mOwner = owner;
 	}
 
-	public State<T> CurrentState { get { return mState; } }
-
 	public void GotoState<StateType>() where StateType : State<T>, new()
 	{
 		GotoState(new StateType());

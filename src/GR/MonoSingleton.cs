@@ -26,11 +26,6 @@ namespace GR
 			}
 		}
 
-		public static T GetInstanceDirect()
-		{
-			return sInstance;
-		}
-
 		protected virtual void Awake()
 		{
 			if (sInstance != null && sInstance != this)

@@ -19,8 +19,6 @@ namespace SRPG
 			}
 		}
 
-		public State<SceneBattle> CurrentState { get { return StateMachine.CurrentState; } }
-
 		/// <summary>Called with the name of each state the screen enters.</summary>
 		public event System.Action<string> StateEntered;
 
