@@ -11,8 +11,5 @@ namespace UnityEngine
 		public void SetBool(string name, bool value) { mParameters[name] = value; }
 		public void SetInteger(string name, int value) { mParameters[name] = value; }
 		public void SetFloat(string name, float value) { mParameters[name] = value; }
-		public bool GetBool(string name) { return mParameters.TryGetValue(name, out object v) && v is bool b && b; }
-		public int GetInteger(string name) { return mParameters.TryGetValue(name, out object v) && v is int i ? i : 0; }
-		public float GetFloat(string name) { return mParameters.TryGetValue(name, out object v) && v is float f ? f : 0f; }
 	}
 }

@@ -136,10 +136,6 @@ namespace UnityEngine
 		{
 			using (JsonDocument doc = JsonDocument.Parse(json)) return Read(doc.RootElement, type);
 		}
-		public static void FromJsonOverwrite(string json, object target)
-		{
-			using (JsonDocument doc = JsonDocument.Parse(json)) Fill(doc.RootElement, target);
-		}
 
 		internal static IEnumerable<FieldInfo> Fields(Type t)
 		{

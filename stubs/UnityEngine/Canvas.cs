@@ -33,7 +33,6 @@ namespace UnityEngine
 		[NonSerialized] private readonly Dictionary<string, float> mFloats = new Dictionary<string, float>();
 		internal Material() { }
 		public void SetFloat(string name, float value) { mFloats[name] = value; }
-		public float GetFloat(string name) { return mFloats.TryGetValue(name, out float v) ? v : 0f; }
 	}
 
 	public class Sprite : Object

@@ -4,20 +4,12 @@
 namespace UnityEngine
 {
 	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
-	public enum RuntimePlatform { WindowsEditor, OSXEditor, IPhonePlayer, Android, LinuxPlayer }
 
 	public static class Application
 	{
 		public static NetworkReachability internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
-		public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
-		public static bool isEditor = false;
-		public static bool isPlaying = true;
-		public static string version = "1.0";
 		public static string persistentDataPath = System.IO.Path.GetTempPath();
 		public static string temporaryCachePath = System.IO.Path.GetTempPath();
-		public static bool runInBackground;
-		public static int targetFrameRate = 30;
-		public static void Quit() { }
 	}
 
 	public enum LocationServiceStatus { Stopped, Initializing, Running, Failed }
@@ -26,8 +18,6 @@ namespace UnityEngine
 	{
 		public float latitude;
 		public float longitude;
-		public float altitude;
-		public float horizontalAccuracy;
 		public double timestamp;
 	}
 

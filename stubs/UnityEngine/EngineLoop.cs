@@ -39,7 +39,6 @@ namespace UnityEngine
 	{
 		public virtual bool isDone { get; set; } = true;
 		public virtual float progress { get { return isDone ? 1f : 0f; } }
-		public bool allowSceneActivation = true;
 	}
 
 	public sealed class Coroutine : YieldInstruction
@@ -58,8 +57,6 @@ namespace UnityEngine
 		public static float deltaTime { get { return unscaledDeltaTime * timeScale; } }
 		public static float time { get; internal set; }
 		public static float unscaledTime { get; internal set; }
-		public static float realtimeSinceStartup { get { return unscaledTime; } }
-		public static float timeSinceLevelLoad { get { return time; } }
 		public static int frameCount { get; internal set; }
 	}
 
@@ -219,11 +216,9 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static bool isDebugBuild = true;
 		public static void Log(object message) { Console.WriteLine(message); }
 		public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
 		public static void LogError(object message) { Console.WriteLine("Error: " + message); }
-		public static void LogException(Exception e) { Console.WriteLine("Exception: " + e); }
 		public static void Assert(bool condition) { }
 	}
 }

@@ -211,7 +211,6 @@ namespace UnityEngine
 		{
 			return EngineLoop.AllObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 		}
-		public void SendMessage(string methodName) { foreach (Component c in mComponents.ToArray()) EngineLoop.Invoke(c, methodName); }
 	}
 
 	public class Component : Object
@@ -244,6 +243,5 @@ namespace UnityEngine
 		public Coroutine StartCoroutine(IEnumerator routine) { return EngineLoop.StartCoroutine(this, routine); }
 		public void StopCoroutine(Coroutine routine) { if (routine != null) routine.mDone = true; }
 		public void StopAllCoroutines() { EngineLoop.StopCoroutines(this); }
-		public static void print(object message) { Debug.Log(message); }
 	}
 }

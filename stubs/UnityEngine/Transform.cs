@@ -26,8 +26,6 @@ namespace UnityEngine
 
 		public Transform parent { get { return mParent; } set { SetParent(value, true); } }
 		public Transform root { get { Transform t = this; while (t.mParent != null) t = t.mParent; return t; } }
-		public int childCount { get { return mChildren.Count; } }
-		public Transform GetChild(int index) { return mChildren[index]; }
 		public IEnumerator GetEnumerator() { return mChildren.ToArray().GetEnumerator(); }
 
 		public void SetParent(Transform p) { SetParent(p, true); }
@@ -39,7 +37,6 @@ namespace UnityEngine
 			if (p != null) p.mChildren.Add(this);
 			if (worldPositionStays) { position = pos; rotation = rot; }
 		}
-		public void DetachChildren() { foreach (Transform c in mChildren.ToArray()) c.SetParent(null); }
 
 		public int GetSiblingIndex() { return mParent == null ? 0 : mParent.mChildren.IndexOf(this); }
 		public void SetSiblingIndex(int index)
@@ -48,8 +45,6 @@ namespace UnityEngine
 			mParent.mChildren.Remove(this);
 			mParent.mChildren.Insert(Mathf.Clamp(index, 0, mParent.mChildren.Count), this);
 		}
-		public void SetAsFirstSibling() { SetSiblingIndex(0); }
-		public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
 		/// <summary>A path of child names separated by '/'.</summary>
 		public Transform Find(string path)
@@ -62,7 +57,6 @@ namespace UnityEngine
 			}
 			return t;
 		}
-		public Transform FindChild(string path) { return Find(path); }
 		public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.mParent) if (t == p) return true; return false; }
 
 		public Vector3 position
@@ -77,7 +71,6 @@ namespace UnityEngine
 		}
 		public Vector3 lossyScale { get { return mParent == null ? localScale : Vector3.Scale(mParent.lossyScale, localScale); } }
 		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-		public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
 		public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
 		public Vector3 right { get { return rotation * Vector3.right; } }
 		public Vector3 up { get { return rotation * Vector3.up; } }
@@ -88,10 +81,6 @@ namespace UnityEngine
 			Vector3 s = lossyScale, l = Quaternion.Inverse(rotation) * (p - position);
 			return new Vector3(s.x == 0 ? 0 : l.x / s.x, s.y == 0 ? 0 : l.y / s.y, s.z == 0 ? 0 : l.z / s.z);
 		}
-		public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-		public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-		public void Translate(Vector3 d) { position += rotation * d; }
-		public void Rotate(float x, float y, float z) { localRotation = localRotation * Quaternion.Euler(x, y, z); }
 		public void LookAt(Vector3 target) { forward = target - position; }
 		public void LookAt(Transform target) { LookAt(target.position); }
 	}

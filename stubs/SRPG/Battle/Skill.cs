@@ -130,8 +130,6 @@ namespace SRPG
 		public int Exp;
 		private List<SkillData> mSkills;
 
-		public string AbilityName { get { return Param != null ? Param.name : null; } }
-		public string IconName { get { return Param != null ? Param.icon : null; } }
 		public EAbilityType AbilityType { get { return Param != null ? Param.type : EAbilityType.Normal; } }
 		public bool IsNoneCategory { get { return Param == null || string.IsNullOrEmpty(Param.category); } }
 

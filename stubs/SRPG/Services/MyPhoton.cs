@@ -273,18 +273,6 @@ namespace SRPG
 			return IsConnected() && mRoom == null && Write(new Wire { op = "join", room = roomName, json = roomJson, player = playerJson });
 		}
 
-		/// <summary>Leaves the room, keeping the link; the others are told.</summary>
-		public void LeaveRoom()
-		{
-			if (mRoom != null)
-			{
-				Write(new Wire { op = "leave" });
-			}
-			mRoom = null;
-			mPlayers = new List<MyPlayer>();
-			mSendQueue.Clear();
-		}
-
 		/// <summary>Sets the own start flag; it shows in the player list once the server has it.</summary>
 		public bool StartQuest()
 		{

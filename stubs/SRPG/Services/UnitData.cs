@@ -17,7 +17,6 @@ namespace SRPG
 		public int hp;
 		public int atk;
 		public int def;
-		public int spd;
 		public int mov;
 		public int jump;
 		/// <summary>Chances in percent: to miss a hit on it, of a critical hit it deals, to guard a hit.</summary>

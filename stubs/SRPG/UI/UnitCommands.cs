@@ -57,17 +57,6 @@ namespace SRPG
 
 		private AbilityData[] mAbilities = new AbilityData[0];
 
-		/// <summary>
-		/// The ability entries the screen set, in order.
-		/// </summary>
-		public AbilityData[] Abilities
-		{
-			get
-			{
-				return mAbilities;
-			}
-		}
-
 		private void Awake()
 		{
 			OKButton = MakeButton(OKButton, "OKButton");
