@@ -12,28 +12,12 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using System.Threading;
 
 public class RoomServer
 {
-	/// <summary>One line of the wire.</summary>
-	public class Wire
-	{
-		public string op;
-		public string room;
-		public string json;
-		public string player;
-		public int pid;
-		public int idx;
-		public int type;
-		public bool start;
-		public Wire[] list;
-	}
-
 	private class Client
 	{
 		public TcpClient tcp;
@@ -51,13 +35,6 @@ public class RoomServer
 		public string json;
 		public List<Client> players = new List<Client>();
 	}
-
-	public static readonly JsonSerializerOptions Options = new JsonSerializerOptions
-	{
-		IncludeFields = true,
-		Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-		DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
-	};
 
 	private readonly TcpListener mListener;
 	private readonly object mLock = new object();
@@ -122,7 +99,7 @@ public class RoomServer
 			string line;
 			while ((line = reader.ReadLine()) != null)
 			{
-				Wire w = Parse(line);
+				RoomWire w = RoomWire.Parse(line);
 				if (w != null)
 				{
 					lock (mLock) Handle(c, w);
@@ -138,21 +115,14 @@ public class RoomServer
 		c.tcp.Close();
 	}
 
-	/// <summary>A line as a message; null when it is not one (it is then ignored).</summary>
-	public static Wire Parse(string line)
-	{
-		try { return JsonSerializer.Deserialize<Wire>(line, Options); }
-		catch (JsonException) { return null; }
-	}
-
-	private void Handle(Client c, Wire w)
+	private void Handle(Client c, RoomWire w)
 	{
 		switch (w.op)
 		{
 			case "join":
 				if (c.room != null || string.IsNullOrEmpty(w.room))
 				{
-					Send(c, new Wire { op = "error", json = c.room != null ? "already in a room" : "no room name" });
+					Send(c, new RoomWire { op = "error", json = c.room != null ? "already in a room" : "no room name" });
 					return;
 				}
 				Room room;
@@ -170,7 +140,7 @@ public class RoomServer
 				c.start = false;
 				c.room = room;
 				room.players.Add(c);
-				Send(c, new Wire { op = "joined", room = room.name, json = room.json, pid = c.pid, idx = c.idx });
+				Send(c, new RoomWire { op = "joined", room = room.name, json = room.json, pid = c.pid, idx = c.idx });
 				SendPlayers(room);
 				break;
 			case "start":
@@ -185,7 +155,7 @@ public class RoomServer
 				{
 					foreach (Client other in c.room.players)
 					{
-						if (other != c) Send(other, new Wire { op = "msg", pid = c.pid, type = w.type, json = w.json });
+						if (other != c) Send(other, new RoomWire { op = "msg", pid = c.pid, type = w.type, json = w.json });
 					}
 				}
 				break;
@@ -213,7 +183,7 @@ public class RoomServer
 		}
 		foreach (Client other in room.players)
 		{
-			Send(other, new Wire { op = "left", pid = c.pid });
+			Send(other, new RoomWire { op = "left", pid = c.pid });
 		}
 		SendPlayers(room);
 	}
@@ -223,7 +193,7 @@ public class RoomServer
 	{
 		List<Client> sorted = new List<Client>(room.players);
 		sorted.Sort((a, b) => a.idx.CompareTo(b.idx));
-		Wire w = new Wire { op = "players", list = sorted.ConvertAll(p => new Wire { pid = p.pid, idx = p.idx, start = p.start, json = p.json }).ToArray() };
+		RoomWire w = new RoomWire { op = "players", list = sorted.ConvertAll(p => new RoomWire { pid = p.pid, idx = p.idx, start = p.start, json = p.json }).ToArray() };
 		foreach (Client c in room.players)
 		{
 			Send(c, w);
@@ -231,11 +201,11 @@ public class RoomServer
 	}
 
 	/// <summary>Writes one line; a client that cannot take it is dropped (its reader then ends and it leaves).</summary>
-	private static void Send(Client c, Wire w)
+	private static void Send(Client c, RoomWire w)
 	{
 		try
 		{
-			c.writer.Write(JsonSerializer.Serialize(w, Options) + "\n");
+			c.writer.Write(w.ToLine());
 			c.writer.Flush();
 		}
 		catch (Exception)

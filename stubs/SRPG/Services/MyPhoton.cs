@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using UnityEngine;
 
@@ -67,33 +64,12 @@ namespace SRPG
 			public SEND_TYPE type;
 		}
 
-		/// <summary>One line of the wire (see stubs/RoomServer/RoomServer.cs).</summary>
-		private class Wire
-		{
-			public string op;
-			public string room;
-			public string json;
-			public string player;
-			public int pid;
-			public int idx;
-			public int type;
-			public bool start;
-			public Wire[] list;
-		}
-
 		/// <summary>One connection; lines from an older one are dropped.</summary>
 		private class Link
 		{
 			public TcpClient tcp = new TcpClient();
 			public StreamWriter writer;
 		}
-
-		private static readonly JsonSerializerOptions sOptions = new JsonSerializerOptions
-		{
-			IncludeFields = true,
-			Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-			DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
-		};
 
 		/// <summary>The room server, HOST:PORT.</summary>
 		public static string ServerAddress = "127.0.0.1:5055";
@@ -109,10 +85,10 @@ namespace SRPG
 		private MyRoom mRoom;
 		private MyPlayer mMyPlayer;
 		private List<MyPlayer> mPlayers = new List<MyPlayer>();
-		private List<Wire> mSendQueue = new List<Wire>();
+		private List<RoomWire> mSendQueue = new List<RoomWire>();
 		private List<MyEvent> mEvents = new List<MyEvent>();
 		private readonly object mInboxLock = new object();
-		private List<KeyValuePair<Link, Wire>> mInbox = new List<KeyValuePair<Link, Wire>>();
+		private List<KeyValuePair<Link, RoomWire>> mInbox = new List<KeyValuePair<Link, RoomWire>>();
 
 		/// <summary>Connects to ServerAddress in the background; IsConnected tells when it is done.</summary>
 		public void StartConnect()
@@ -138,43 +114,41 @@ namespace SRPG
 				link.tcp.NoDelay = true;
 				link.tcp.Connect(host, port);
 				link.writer = new StreamWriter(link.tcp.GetStream(), new UTF8Encoding(false));
-				Post(link, new Wire { op = "connected" });
+				Post(link, new RoomWire { op = "connected" });
 				StreamReader reader = new StreamReader(link.tcp.GetStream(), new UTF8Encoding(false));
 				string line;
 				while ((line = reader.ReadLine()) != null)
 				{
-					Wire w;
-					try { w = JsonSerializer.Deserialize<Wire>(line, sOptions); }
-					catch (JsonException) { continue; }
+					RoomWire w = RoomWire.Parse(line);
 					if (w != null) Post(link, w);
 				}
 			}
 			catch (Exception) { }
-			Post(link, new Wire { op = "closed" });
+			Post(link, new RoomWire { op = "closed" });
 		}
 
-		private void Post(Link link, Wire w)
+		private void Post(Link link, RoomWire w)
 		{
-			lock (mInboxLock) mInbox.Add(new KeyValuePair<Link, Wire>(link, w));
+			lock (mInboxLock) mInbox.Add(new KeyValuePair<Link, RoomWire>(link, w));
 		}
 
 		/// <summary>Applies what arrived (main thread).</summary>
 		private void Pump()
 		{
-			List<KeyValuePair<Link, Wire>> inbox;
+			List<KeyValuePair<Link, RoomWire>> inbox;
 			lock (mInboxLock)
 			{
 				if (mInbox.Count == 0) return;
 				inbox = mInbox;
-				mInbox = new List<KeyValuePair<Link, Wire>>();
+				mInbox = new List<KeyValuePair<Link, RoomWire>>();
 			}
-			foreach (KeyValuePair<Link, Wire> item in inbox)
+			foreach (KeyValuePair<Link, RoomWire> item in inbox)
 			{
 				if (item.Key == mLink) Apply(item.Value);
 			}
 		}
 
-		private void Apply(Wire w)
+		private void Apply(RoomWire w)
 		{
 			if (w.op == "connected")
 			{
@@ -205,7 +179,7 @@ namespace SRPG
 			else if (w.op == "players")
 			{
 				List<MyPlayer> players = new List<MyPlayer>();
-				foreach (Wire p in w.list ?? new Wire[0])
+				foreach (RoomWire p in w.list ?? new RoomWire[0])
 				{
 					MyPlayer player = new MyPlayer { playerID = p.pid, playerIndex = p.idx, start = p.start, json = p.json };
 					players.Add(player);
@@ -228,7 +202,7 @@ namespace SRPG
 		}
 
 		/// <summary>Writes one line; a failed write drops the link.</summary>
-		private bool Write(Wire w)
+		private bool Write(RoomWire w)
 		{
 			if (!mConnected || mLink == null || mLink.writer == null)
 			{
@@ -236,7 +210,7 @@ namespace SRPG
 			}
 			try
 			{
-				mLink.writer.Write(JsonSerializer.Serialize(w, sOptions) + "\n");
+				mLink.writer.Write(w.ToLine());
 				mLink.writer.Flush();
 				return true;
 			}
@@ -270,13 +244,13 @@ namespace SRPG
 		/// The room is there (GetCurrentRoom) once the server answers. False when not connected or in a room.</summary>
 		public bool JoinRoom(string roomName, string roomJson, string playerJson)
 		{
-			return IsConnected() && mRoom == null && Write(new Wire { op = "join", room = roomName, json = roomJson, player = playerJson });
+			return IsConnected() && mRoom == null && Write(new RoomWire { op = "join", room = roomName, json = roomJson, player = playerJson });
 		}
 
 		/// <summary>Sets the own start flag; it shows in the player list once the server has it.</summary>
 		public bool StartQuest()
 		{
-			return GetCurrentRoom() != null && Write(new Wire { op = "start" });
+			return GetCurrentRoom() != null && Write(new RoomWire { op = "start" });
 		}
 
 		/// <summary>What arrived since the last call, in order.</summary>
@@ -357,7 +331,7 @@ namespace SRPG
 			{
 				return false;
 			}
-			mSendQueue.Add(new Wire { op = "msg", json = msg, type = (int)type });
+			mSendQueue.Add(new RoomWire { op = "msg", json = msg, type = (int)type });
 			if (immediate)
 			{
 				SendFlush();
@@ -368,9 +342,9 @@ namespace SRPG
 		/// <summary>Sends the queued messages, in order.</summary>
 		public void SendFlush()
 		{
-			List<Wire> queue = mSendQueue;
-			mSendQueue = new List<Wire>();
-			foreach (Wire w in queue)
+			List<RoomWire> queue = mSendQueue;
+			mSendQueue = new List<RoomWire>();
+			foreach (RoomWire w in queue)
 			{
 				if (!Write(w)) break;
 			}
