@@ -110,7 +110,8 @@ public static class BattleHost
 		}
 		if (GameUtility.Config_UseAssetBundles.Value)
 		{
-			Console.WriteLine("asset cache: " + string.Join(", ", System.IO.Directory.GetFiles(AssetDownloadCache.CachePath).Select(System.IO.Path.GetFileName).OrderBy(n => n)));
+			string[] cached = System.IO.Directory.Exists(AssetDownloadCache.CachePath) ? System.IO.Directory.GetFiles(AssetDownloadCache.CachePath) : new string[0];
+			Console.WriteLine("asset cache: " + string.Join(", ", cached.Select(System.IO.Path.GetFileName).OrderBy(n => n)));
 			Console.WriteLine("loaded from the cache: " + string.Join(", ", AssetManager.LoadedPaths.Where(p => p.StartsWith(AssetDownloadCache.CachePath)).Select(System.IO.Path.GetFileName)));
 		}
 		Console.WriteLine("player data committed: " + System.IO.File.Exists(GlobalVars.LocalPlayerDataPath));

@@ -64,7 +64,7 @@ namespace UnityEngine
 	{
 		/// <summary>Seconds each frame lasts; the host may change it.</summary>
 		public static float FrameTime = 1f / 30f;
-		/// <summary>Called at the start of each frame for device stand-ins (location service and so on).</summary>
+		/// <summary>Called at the start of each frame for device stand-ins (location service, downloads and so on).</summary>
 		public static event Action BeforeFrame;
 
 		private static readonly List<GameObject> sObjects = new List<GameObject>();

@@ -1,4 +1,5 @@
-// Stand-in for the game's asset paths, downloads and load requests: nothing is downloaded, loads come from the Resources folder.
+// Stand-in for the game's asset paths, downloads and load requests: a download writes the quest's assets into the cache
+// folder, one a frame from the player loop; loads come from the Resources folder.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -19,41 +20,38 @@ namespace SRPG
 		}
 	}
 
-	/// <summary>Downloads a quest's assets (its map and its enemies' units) into the cache, on a background thread.</summary>
+	/// <summary>Downloads a quest's assets (its map and its enemies' units) into the cache, one a frame from the player loop.</summary>
 	public static class AssetDownloader
 	{
-		private static System.Threading.Tasks.Task sDownload;
+		private static readonly Queue<string> sQueue = new Queue<string>();
 
 		public static bool isDownloading
 		{
-			get { return sDownload != null && !sDownload.IsCompleted; }
+			get { return sQueue.Count > 0; }
 		}
 
 		public static void DownloadQuest(QuestParam quest)
 		{
-			List<string> names = new List<string>();
 			if (quest.map != null)
 			{
-				names.Add(quest.map.mapID);
+				sQueue.Enqueue(quest.map.mapID);
 				foreach (QuestEnemyParam enemy in quest.map.enemies)
 				{
-					names.Add(enemy.iname);
+					sQueue.Enqueue(enemy.iname);
 				}
 			}
-			string cache = AssetDownloadCache.CachePath;
-			System.Threading.Tasks.Task previous = sDownload;
-			sDownload = System.Threading.Tasks.Task.Run(() =>
+			EngineLoop.BeforeFrame -= DownloadNext;
+			EngineLoop.BeforeFrame += DownloadNext;
+		}
+
+		private static void DownloadNext()
+		{
+			if (sQueue.Count > 0)
 			{
-				if (previous != null)
-				{
-					previous.Wait();
-				}
-				Directory.CreateDirectory(cache);
-				foreach (string name in names)
-				{
-					File.WriteAllText(cache + name, name);
-				}
-			});
+				Directory.CreateDirectory(AssetDownloadCache.CachePath);
+				string name = sQueue.Dequeue();
+				File.WriteAllText(AssetDownloadCache.CachePath + name, name);
+			}
 		}
 	}
 
