@@ -145,7 +145,8 @@ namespace SRPG
 			}
 		}
 
-		/// <summary>A player back in the room after leaving gets a new MultiPlayer; its units take its inputs again.</summary>
+		/// <summary>A player back in the room after leaving gets a new MultiPlayer at the unit start its resume info goes out at;
+		/// its units take its inputs again from there (until then they are taken over as a player's who left).</summary>
 		private void ReattachPlayers(MyPhoton pt)
 		{
 			foreach (JSON_MyPhotonPlayerParam param in pt.GetMyPlayersStarted())
@@ -176,6 +177,7 @@ namespace SRPG
 			if (mResumeRequested)
 			{
 				mResumeRequested = false;
+				ReattachPlayers(PunMonoSingleton<MyPhoton>.Instance);
 				Battle.IsResume = true;
 				mResumeSend = false;
 				SendResumeInfo();
@@ -313,15 +315,10 @@ namespace SRPG
 			}
 		}
 
-		/// <summary>One event from the room: a message by its header (resume info by its send type), a player leaving or the players changing.</summary>
+		/// <summary>One event from the room: a message by its header (resume info by its send type) or a player leaving.</summary>
 		private void RecvEvent(MyPhoton pt, MyPhoton.MyEvent ev)
 		{
 			MultiPlayer player = mMultiPlayer.Find(p => p.PlayerID == ev.playerID);
-			if (ev.code == MyPhoton.EVENT_CODE.PlayerList)
-			{
-				ReattachPlayers(pt);
-				return;
-			}
 			if (ev.code == MyPhoton.EVENT_CODE.PlayerLeft)
 			{
 				if (player != null && !player.NotifyDisconnected)

@@ -28,8 +28,6 @@ namespace SRPG
 			RoomMessage,
 			/// <summary>A player left the room (or lost its link).</summary>
 			PlayerLeft,
-			/// <summary>The room's players changed: one joined, left or started the quest.</summary>
-			PlayerList,
 		}
 
 		/// <summary>The room the client is in.</summary>
@@ -57,7 +55,7 @@ namespace SRPG
 		public class MyEvent
 		{
 			public EVENT_CODE code;
-			/// <summary>The sender of a message, the player who left; 0 for a player list.</summary>
+			/// <summary>The sender of a message, the player who left.</summary>
 			public int playerID;
 			/// <summary>The message.</summary>
 			public string json;
@@ -189,7 +187,6 @@ namespace SRPG
 				mRoom.playerCount = players.Count;
 				IsRejoin |= mFirstPlayerList && players.Exists(p => p.start && p != mMyPlayer);
 				mFirstPlayerList = false;
-				mEvents.Add(new MyEvent { code = EVENT_CODE.PlayerList });
 			}
 			else if (w.op == "left")
 			{
