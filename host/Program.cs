@@ -99,7 +99,7 @@ public static class GpsHost
 		PrintNode printer;
 		FlowNode_GetGPS node = BuildGraph(out printer);
 		node.Activate(0);
-		bool fired = EngineLoop.RunUntil(() => printer.Fired.Count > 0 || MyGPS.Instance.State == MyGPS.EState.TIME_OUT, 2000);
+		bool fired = EngineLoop.RunUntil(() => printer.Fired.Count > 0 || MyGPS.Instance.State == MyGPS.EState.TIME_OUT, o.ContainsKey("stop") ? int.Parse(o["stop"]) : 2000);
 		fired = EngineLoop.RunUntil(() => printer.Fired.Count > 0, fired && printer.Fired.Count == 0 ? 30 : 0);
 		Console.WriteLine(string.Format("after {0} frames ({1:F1} s): MyGPS state {2}", Time.frameCount, Time.time, MyGPS.Instance.State));
 		if (!fired && o.ContainsKey("stop"))

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System;
+using System.Globalization;
 
 /// <summary>
 /// Persists across scene loads and does the device polling for the GetGPS node.
@@ -174,7 +175,7 @@ public class MyGPS : GR.MonoSingleton<MyGPS>
 		string url = "http://maps.googleapis.com/maps/api/staticmap";
 		
 		// Set the center.
-		string qs = "?center=" + string.Format( "{0},{1}" , mGoogleMapLati , mGoogleMapLong );
+		string qs = "?center=" + string.Format( CultureInfo.InvariantCulture, "{0},{1}" , mGoogleMapLati , mGoogleMapLong );
 
 		int zoom = 13;
 		string mapType = "RoadMap";
@@ -197,9 +198,11 @@ public class MyGPS : GR.MonoSingleton<MyGPS>
 		{
 			// The 512 size is a placeholder; LoadImage resizes the texture to the downloaded
 			// image.
+			if (GoogleMapTex != null) Destroy(GoogleMapTex);
 			GoogleMapTex = new Texture2D(size, size);
 			GoogleMapTex.LoadImage(www.bytes);
 		}
+		www.Dispose();
 		// Cleared on error too, so a failed request can be retried and leaves any previous texture
 		// in place.
 		IsLoadingGoogleMapTex = false;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using SRPG;
 using UnityEngine;
 using Xunit;
@@ -49,17 +50,17 @@ public class GpsTests
 	}
 
 	[Fact]
-	public void AtTheTimeoutNothingFiresUntilStop()
+	public void AtTheTimeoutFailureFiresAndTheLookupStops()
 	{
 		PrintNode printer;
 		FlowNode_GetGPS node = Start(new[] { "--fix", "1,2", "--fix-frames", "100000" }, out printer);
 		node.Activate(0);
-		Assert.True(EngineLoop.RunUntil(() => MyGPS.Instance.State == MyGPS.EState.TIME_OUT, 2000));
+		Assert.True(EngineLoop.RunUntil(() => printer.Fired.Count > 0, 2000));
 		Assert.True(Time.time >= 30f);
-		EngineLoop.RunUntil(() => false, 60);
-		Assert.Empty(printer.Fired);
+		Assert.Equal(new[] { 2 }, printer.Fired);
+		Assert.Equal(LocationServiceStatus.Stopped, Input.location.status);
 		node.Activate(100);
-		Assert.Equal(new[] { 101 }, printer.Fired);
+		Assert.Equal(new[] { 2 }, printer.Fired);
 		Assert.Equal(MyGPS.EState.NOP, MyGPS.Instance.State);
 	}
 
@@ -107,5 +108,29 @@ public class GpsTests
 		Assert.Equal(512, MyGPS.Instance.GoogleMapTex.width);
 		server.Stop();
 		WWW.Proxy = null;
+	}
+
+	[Fact]
+	public void GoogleMapCenterIsSentWithAPointUnderACommaLocale()
+	{
+		EngineLoop.Reset();
+		CultureInfo before = CultureInfo.CurrentCulture;
+		CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+		comma.NumberFormat.NumberDecimalSeparator = ",";
+		StaticMapServer server = new StaticMapServer(0);
+		WWW.Proxy = "http://127.0.0.1:" + server.Port;
+		try
+		{
+			CultureInfo.CurrentCulture = comma;
+			MyGPS.Instance.RequestGoogleMap(35.5, 139.25);
+			GpsHost.WaitForMap();
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = before;
+			server.Stop();
+			WWW.Proxy = null;
+		}
+		Assert.NotNull(MyGPS.Instance.GoogleMapTex);
 	}
 }

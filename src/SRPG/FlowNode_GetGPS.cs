@@ -110,11 +110,11 @@ namespace SRPG
 						return;
 					}
 
-					// On TIME_OUT no output fires and the node stays enabled, so the flow waits
-					// until Stop arrives.
+					// On TIME_OUT the lookup is stopped and Failure fires.
 					if (MyGPS.Instance.State == MyGPS.EState.TIME_OUT)
 					{
-						// Do nothing
+						MyGPS.Instance.StopGPS();
+						self.Failure();
 					}
 					else if (MyGPS.Instance.State == MyGPS.EState.SUCCESS)
 					{

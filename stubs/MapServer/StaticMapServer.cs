@@ -1,7 +1,8 @@
 // Replacement of the static-map server: listens on 127.0.0.1 and answers /maps/api/staticmap with a blank
-// PNG of the asked size (WIDTHxHEIGHT). It takes requests both as an origin server and as the HTTP proxy
+// PNG of the asked size (WIDTHxHEIGHT) around a center of LAT,LON. It takes requests both as an origin server and as the HTTP proxy
 // the game's WWW is pointed at, so the map URL in the game stays as it is.
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -58,7 +59,7 @@ public class StaticMapServer
 				if (uri.AbsolutePath == "/maps/api/staticmap")
 				{
 					int width, height;
-					if (ParseSize(uri.Query, out width, out height))
+					if (ParseSize(uri.Query, out width, out height) && HasCenter(uri.Query))
 					{
 						status = 200;
 						body = BlankPng(width, height);
@@ -67,7 +68,7 @@ public class StaticMapServer
 					else
 					{
 						status = 400;
-						body = Encoding.ASCII.GetBytes("malformed size");
+						body = Encoding.ASCII.GetBytes("malformed size or center");
 					}
 				}
 			}
@@ -89,6 +90,20 @@ public class StaticMapServer
 			string[] wh = pair.Substring(5).Split('x');
 			return wh.Length == 2 && int.TryParse(wh[0], out width) && int.TryParse(wh[1], out height)
 				&& width > 0 && height > 0 && width <= 2048 && height <= 2048;
+		}
+		return false;
+	}
+
+	/// <summary>center=LAT,LON, two numbers with a point as decimal separator.</summary>
+	public static bool HasCenter(string query)
+	{
+		foreach (string pair in query.TrimStart('?').Split('&'))
+		{
+			if (!pair.StartsWith("center=")) continue;
+			string[] ll = Uri.UnescapeDataString(pair.Substring(7)).Split(',');
+			double v;
+			return ll.Length == 2 && double.TryParse(ll[0], NumberStyles.Float, CultureInfo.InvariantCulture, out v)
+				&& double.TryParse(ll[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 		}
 		return false;
 	}
