@@ -592,14 +592,14 @@ namespace SRPG
 			for (int j = 0; j < this.mGemDrainEffect_Side.Length; j++)
 			{
 				this.mGemDrainEffect_Side[j] = UnityEngine.Object.Instantiate<GemParticle>(assets.GemDrainEffect_Side);
-				this.mGemDrainEffect_Side[j].Prefab = assets.GemDrainEffect_Front;
+				this.mGemDrainEffect_Side[j].Prefab = assets.GemDrainEffect_Side;
 				this.mGemDrainEffect_Side[j].gameObject.SetActive(false);
 				this.mGemDrainEffect_Side[j].transform.SetParent(base.transform, false);
 			}
 			for (int k = 0; k < this.mGemDrainEffect_Back.Length; k++)
 			{
 				this.mGemDrainEffect_Back[k] = UnityEngine.Object.Instantiate<GemParticle>(assets.GemDrainEffect_Back);
-				this.mGemDrainEffect_Back[k].Prefab = assets.GemDrainEffect_Front;
+				this.mGemDrainEffect_Back[k].Prefab = assets.GemDrainEffect_Back;
 				this.mGemDrainEffect_Back[k].gameObject.SetActive(false);
 				this.mGemDrainEffect_Back[k].transform.SetParent(base.transform, false);
 			}

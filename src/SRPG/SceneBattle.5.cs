@@ -508,7 +508,7 @@ namespace SRPG
                 var req = new MultiPlayContinueRequest();
                 req.playerID = player.playerID;
                 req.flag = flag;
-                req.units = units;
+                req.units = units ?? req.units;
                 req.seed = seed;
                 req.btlid = btlid;
                 mReqPool.Add(req);
@@ -822,7 +822,7 @@ namespace SRPG
                     self.mBattleUI.OnMPSelectContinueWaitingEnd();
 
                 self.MultiPlayLog("[MultiPlayContinue] btlid:" + self.Battle.BtlID + " > " + BtlID + ", seed:" + Seed);
-                self.Battle.ContinueStart(self.Battle.BtlID, Seed);
+                self.Battle.ContinueStart(BtlID, Seed);
                 // The unit queue is rebuilt after ContinueStart.
                 UnitQueue.Instance.Refresh(0);
                 self.GotoState<State_WaitForLog>();

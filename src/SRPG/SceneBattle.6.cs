@@ -99,7 +99,7 @@ namespace SRPG
 				{
 					return;
 				}
-				UnityEngine.Object.Destroy(this.mSequence);
+				UnityEngine.Object.Destroy(this.mSequence.gameObject);
 				self.ResetCameraTarget();
 				this.Finish();
 			}

@@ -513,11 +513,9 @@ namespace SRPG
 						for (int i = 0; i < this.self.mTacticsUnits.Count; i++)
 						{
 							this.self.mTacticsUnits[i].SetHPGaugeMode(TacticsUnitController.HPGaugeModes.Normal, null, null);
-							// With a positive HP cost, the focused unit's preview is not reset. So
-							// when the caster targets itself, the cost preview set above survives.
-							// A caster that is not the focused unit loses it here, unless the
-							// self-effect block below sets it again.
-							if (0 < hpCost && this.self.mTacticsUnits[i] == controller)
+							// With a positive HP cost, the caster's preview is not reset, so the
+							// cost preview set above survives.
+							if (0 < hpCost && this.self.mTacticsUnits[i] == currentController)
 							{
 								continue;
 							}
@@ -971,7 +969,7 @@ namespace SRPG
 
 				if (self.Battle.IsAutoBattle)
 				{
-					if (Time.timeScale <= 0f)
+					if (Time.timeScale > 0f)
 					{
 						this.SelectDirection(this.mCurrentUnit.Direction);
 					}

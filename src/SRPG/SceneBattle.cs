@@ -1226,7 +1226,6 @@ namespace SRPG
 				mBattleUI.OnQuestEnd();
 				mBattleUI.OnMapEnd();
 			}
-			mBattleUI.OnMapEnd();
 			if (mBattleUI_MultiPlay != null)
 			{
 				mBattleUI_MultiPlay.OnMapEnd();

@@ -892,6 +892,8 @@ namespace SRPG
 			
 			public override void End(SceneBattle self)
 			{
+				if (this.mUnitController == null)
+					return;
 				this.mPickup.OnPickup = null;
 				this.mGimmickController.PlayIdle();
 				this.mGimmickController.UnloadPickupAnimation();
@@ -1026,6 +1028,7 @@ namespace SRPG
 		{
 			float mDelay;
 			TreasureBox mTreasureBox;
+			List<TreasureBox> mTreasureBoxes = new List<TreasureBox>();
 			
 			public override void Begin(SceneBattle self)
 			{
@@ -1062,6 +1065,7 @@ namespace SRPG
 					// first queued drop.
 					mTreasureBox = box;
 					mTreasureBox.gameObject.SetActive(false);
+					mTreasureBoxes.Add(box);
 				}
 
 				// Clears the queue so that State_MapDead does not route here again for the same
@@ -1080,7 +1084,7 @@ namespace SRPG
 				if (mTreasureBox != null)
 				{
 					if (!mTreasureBox.gameObject.activeInHierarchy)
-						mTreasureBox.gameObject.SetActive(true);
+						mTreasureBoxes.ForEach(b => b.gameObject.SetActive(true));
 
 					return;
 				}
@@ -1177,6 +1181,7 @@ namespace SRPG
 				if ( skillData != null && skillData.EffectType == SkillEffectTypes.Changing )
 				{
 					self.GotoState<State_CastSkillStartChange>();
+					return;
 				}
 
 				
