@@ -1,6 +1,6 @@
 // Replacement of the static-map server: listens on 127.0.0.1 and answers /maps/api/staticmap with a blank
-// PNG of the asked size (WIDTHxHEIGHT) around a center of LAT,LON. It takes requests both as an origin server and as the HTTP proxy
-// the game's WWW is pointed at, so the map URL in the game stays as it is.
+// PNG of the asked size (WIDTHxHEIGHT) around a center of LAT,LON. It takes requests both as an origin server
+// and as the HTTP proxy the game's WWW is pointed at, so the map URL in the game stays as it is.
 using System;
 using System.Globalization;
 using System.IO;
@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 
 public class StaticMapServer
 {
@@ -84,28 +85,22 @@ public class StaticMapServer
 	public static bool ParseSize(string query, out int width, out int height)
 	{
 		width = height = 0;
-		foreach (string pair in query.TrimStart('?').Split('&'))
-		{
-			if (!pair.StartsWith("size=")) continue;
-			string[] wh = pair.Substring(5).Split('x');
-			return wh.Length == 2 && int.TryParse(wh[0], out width) && int.TryParse(wh[1], out height)
-				&& width > 0 && height > 0 && width <= 2048 && height <= 2048;
-		}
-		return false;
+		string size = HttpUtility.ParseQueryString(query)["size"];
+		if (size == null) return false;
+		string[] wh = size.Split('x');
+		return wh.Length == 2 && int.TryParse(wh[0], out width) && int.TryParse(wh[1], out height)
+			&& width > 0 && height > 0 && width <= 2048 && height <= 2048;
 	}
 
 	/// <summary>center=LAT,LON, two numbers with a point as decimal separator.</summary>
 	public static bool HasCenter(string query)
 	{
-		foreach (string pair in query.TrimStart('?').Split('&'))
-		{
-			if (!pair.StartsWith("center=")) continue;
-			string[] ll = Uri.UnescapeDataString(pair.Substring(7)).Split(',');
-			double v;
-			return ll.Length == 2 && double.TryParse(ll[0], NumberStyles.Float, CultureInfo.InvariantCulture, out v)
-				&& double.TryParse(ll[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-		}
-		return false;
+		string center = HttpUtility.ParseQueryString(query)["center"];
+		if (center == null) return false;
+		string[] ll = center.Split(',');
+		double v;
+		return ll.Length == 2 && double.TryParse(ll[0], NumberStyles.Float, CultureInfo.InvariantCulture, out v)
+			&& double.TryParse(ll[1], NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 	}
 
 	/// <summary>A white 8-bit greyscale PNG.</summary>
